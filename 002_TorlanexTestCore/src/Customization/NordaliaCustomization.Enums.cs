@@ -1,0 +1,6 @@
+namespace Torlanex.TestCore.Customization
+{
+    public partial class NordaliaCustomization
+    {
+    }
+}
