@@ -1,0 +1,2 @@
+namespace WinBioNET { internal static class Placeholder { } }
+namespace WinBioNET.Enums { internal static class Placeholder { } }
