@@ -38,7 +38,8 @@ namespace Torlanex.TestCore
         EngineInit = 1 << 25,
         SensorInit = 1 << 26,
         AppError = 1 << 28,
-        FpNotFoundOrError = 1 << 29
+        FpNotFoundOrError = 1 << 29,
+        VbsConnect = 1 << 10
     }
 
     public enum TestResult
@@ -72,7 +73,13 @@ namespace Torlanex.TestCore
         Inforamtion,
         Success,
         Warning,
-        Error
+        Error,
+        Normal = Inforamtion,
+        Info = Inforamtion,
+        LOG_INFO = Inforamtion,
+        LOG_WARN = Warning,
+        LOG_ERROR = Error,
+        LOG_COMPLETED = Success
     }
     public enum DriverEnviroment
     {
@@ -86,6 +93,7 @@ namespace Torlanex.TestCore
         HP,
         BRIVERIA,
         Galvorio,
+        Dell,
         Unknown = 255
     }
     public enum DataBlockType
@@ -112,12 +120,14 @@ namespace Torlanex.TestCore
         InternalVersion = 2,
         [MustExecute]
         AlgorithmVersion = 3,
+        DriverVersion = 4,
         [MustExecute]
         SensorInfo = 5,
         [Torlanex.TestCore.TestTypeAttribute(Type = TestType.FRRFAR)]
         Template = 6,
         [MustExecute]
         DynamicParams = 7,
+        VBSConnect = 8,
 
         [Torlanex.TestCore.TestTypeAttribute(Type = TestType.MPTest)]
         Reset = 20,

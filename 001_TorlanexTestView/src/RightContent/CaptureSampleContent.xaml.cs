@@ -99,9 +99,10 @@ namespace Torlanex.TestView.RightContent
         /// </summary>
         public CaptureSampleContent()
         {
+            // Set before the XAML's binding reads it, as it raises no change.
+            this.RestartCommand = new RelayCommand(this.StartCapture);
             InitializeComponent();
             this.CurrentImage = this.FindResource(@"defaultImage") as ImageSource;
-            this.RestartCommand = new RelayCommand(this.StartCapture);
         }
 
         public ICommand RestartCommand
@@ -213,7 +214,7 @@ namespace Torlanex.TestView.RightContent
             {
                 LogEntry.Instance.WriteScreenMessage(
                    string.Format("Start capture {0} failed, ErrorCode: {1}", this.MessageString, errorCode.ToString()),
-                   LogLevel.LOG_ERROR);
+                   LogLevel.Error);
                 return null;
             }
             try
@@ -263,7 +264,7 @@ namespace Torlanex.TestView.RightContent
             {
                 LogEntry.Instance.WriteScreenMessage(
                     @"System Templates Is Registe Full!",
-                    LogLevel.LOG_ERROR);
+                    LogLevel.Error);
                 this.CanRestart = true;
 
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -289,7 +290,7 @@ namespace Torlanex.TestView.RightContent
                         string.Format(
                          "The {0} exists capture progress canceled!",
                         MessageString),
-                        LogLevel.LOG_INFO);
+                        LogLevel.Inforamtion);
 
                     this.CanRestart = true;
 
@@ -313,7 +314,7 @@ namespace Torlanex.TestView.RightContent
                 {
                     LogEntry.Instance.WriteScreenMessage(
                       @"Set max template max number failed!",
-                      LogLevel.LOG_ERROR);
+                      LogLevel.Error);
                     this.CanRestart = true;
 
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -332,7 +333,7 @@ namespace Torlanex.TestView.RightContent
                                string.Format(
                                 "Start capture {0}, please place you finger on sensor....",
                                this.MessageString),
-                               LogLevel.LOG_WARN);
+                               LogLevel.Warning);
 
             // Both are reset before the background task starts, so a cancel left over from an
             // earlier run cannot stop this one.
@@ -350,7 +351,7 @@ namespace Torlanex.TestView.RightContent
                 {
                     LogEntry.Instance.WriteScreenMessage(
                         string.Format("Start capture {0} failed, ErrorCode: {1}", this.MessageString, errorCode.ToString()),
-                        LogLevel.LOG_ERROR);
+                        LogLevel.Error);
                     CanRestart = true;
 
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -399,7 +400,7 @@ namespace Torlanex.TestView.RightContent
                         {
                             LogEntry.Instance.WriteScreenMessage(
                                 @"Application encountered an error!",
-                                LogLevel.LOG_INFO);
+                                LogLevel.Inforamtion);
                             break;
                         }
 
@@ -422,7 +423,7 @@ namespace Torlanex.TestView.RightContent
                                 {
                                     LogEntry.Instance.WriteScreenMessage(
                                         @"Bad capture, you should recapture image.",
-                                        LogLevel.LOG_WARN);
+                                        LogLevel.Warning);
                                 }
                             }
                             else
@@ -448,14 +449,14 @@ namespace Torlanex.TestView.RightContent
                             {
                                 LogEntry.Instance.WriteScreenMessage(
                                     string.Format("Frame Capture OK, Swipe Count: {0}.", SampleCount),
-                                    LogLevel.LOG_INFO);
+                                    LogLevel.Inforamtion);
                             }
                         }
                         else
                         {
                             LogEntry.Instance.WriteScreenMessage(
                                 string.Format("Error occurred: {0}, sample failed!", sample.OperationStatus),
-                                LogLevel.LOG_WARN);
+                                LogLevel.Warning);
                         }
 
                         // Any status other than success, 0x80098008 or 0x80098026 ends the loop.
@@ -485,7 +486,7 @@ namespace Torlanex.TestView.RightContent
                 // still saved.
                 if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
                 {
-                    LogEntry.Instance.WriteScreenMessage(@"Start Fetch Capture Data From Driver.", LogLevel.LOG_INFO);
+                    LogEntry.Instance.WriteScreenMessage(@"Start Fetch Capture Data From Driver.", LogLevel.Inforamtion);
                     foreach (var sampleInfo in listCapture)
                     {
                         var sample = Fingerprint.Instance.FetchSampleData();
@@ -499,12 +500,12 @@ namespace Torlanex.TestView.RightContent
                 if (this.cancelFlag)
                 {
                     LogEntry.Instance.WriteScreenMessage(
-                       string.Format("Capture {0} is Canceled", this.MessageString), LogLevel.LOG_WARN);
+                       string.Format("Capture {0} is Canceled", this.MessageString), LogLevel.Warning);
                 }
                 else
                 {
                     LogEntry.Instance.WriteScreenMessage(
-                        string.Format("Capture {0} Complete, Total Sample: {1}", this.MessageString, this.SampleCount), LogLevel.LOG_COMPLETED);
+                        string.Format("Capture {0} Complete, Total Sample: {1}", this.MessageString, this.SampleCount), LogLevel.Success);
                 }
 
                 // Invoke is synchronous, so CanRestart is already true before the completion
@@ -538,7 +539,7 @@ namespace Torlanex.TestView.RightContent
                     String.Format(
                      "Capture {0} progress canceld!",
                     MessageString),
-                    LogLevel.LOG_WARN);
+                    LogLevel.Warning);
             }
         }
 
@@ -555,7 +556,7 @@ namespace Torlanex.TestView.RightContent
             {
                 LogEntry.Instance.WriteScreenMessage(
                     @"No Capture Data Sample!",
-                    LogLevel.LOG_INFO);
+                    LogLevel.Inforamtion);
                 return;
             }
 
@@ -567,7 +568,7 @@ namespace Torlanex.TestView.RightContent
                     sampleCount,
                     sample.Quality,
                     sample.Coverage),
-                    LogLevel.LOG_INFO);
+                    LogLevel.Inforamtion);
             }
             else
             {
@@ -577,7 +578,7 @@ namespace Torlanex.TestView.RightContent
                     sampleCount,
                     sample.Quality,
                     sample.Coverage),
-                    LogLevel.LOG_WARN);
+                    LogLevel.Warning);
             }
 
             var folder = FRRFARViewModel.ResourceViewModelInstance.CurrentFolderInfo;
@@ -711,25 +712,25 @@ namespace Torlanex.TestView.RightContent
                 {
                     new DataBlock()
                     {
-                        Type = DataBlockType.DATA_TYPE_IMAGE_DATA,
+                        Type = DataBlockType.Image,
                         Content =  sample.ImageData,                     
                         Length =  sample.ImageData.Length
                     },
                     new DataBlock()
                     {
-                        Type = DataBlockType.DATA_TYPE_BASE_DATA ,
+                        Type = DataBlockType.Base ,
                         Content = sample.BaseData,                      
                         Length =  sample.BaseData.Length
                     },
                     new DataBlock()
                     {
-                        Type = DataBlockType.DATA_TYPE_RAW_DATA,
+                        Type = DataBlockType.Raw,
                         Content = sample.RawData,                     
                         Length =  sample.RawData.Length
                     },
                     new DataBlock()
                     {
-                        Type = DataBlockType.DATA_TYPE_SAMPLE_HEADER,
+                        Type = DataBlockType.SampleHeader,
                         Content = sample.SampleHeader,                    
                         Length =   sample.SampleHeader.Length
                     }

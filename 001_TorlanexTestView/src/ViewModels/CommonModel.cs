@@ -31,35 +31,35 @@ namespace Torlanex.TestView.ViewModels
                 DriverVersion = Torlanex.Warpper.Singleton<Torlanex.Warpper.Fingerprint>.Instance.DriverVersion.ToString();
                 #endregion
 
-                if (msg.BasicSensorInfo.ContainsKey(ControlType.ALG_VERSION))
+                if (msg.BasicSensorInfo.ContainsKey(ControlType.AlgorithmVersion))
                 {
-                    AlgorithmVersion = ((VersionReceiveData)(msg.BasicSensorInfo[ControlType.ALG_VERSION])).Version;
+                    AlgorithmVersion = ((VersionReceiveData)(msg.BasicSensorInfo[ControlType.AlgorithmVersion])).Version;
                 }
                 else
                 {
                     AlgorithmVersion = "";
                 }
-                if (msg.BasicSensorInfo.ContainsKey(ControlType.FW_INTERNAL_VERSION))
+                if (msg.BasicSensorInfo.ContainsKey(ControlType.InternalVersion))
                 {
-                    InternalVersion = ((VersionReceiveData)(msg.BasicSensorInfo[ControlType.FW_INTERNAL_VERSION])).Version;
+                    InternalVersion = ((VersionReceiveData)(msg.BasicSensorInfo[ControlType.InternalVersion])).Version;
                 }
                 else
                 {
                     InternalVersion = "";
                 }
-                if (msg.BasicSensorInfo.ContainsKey(ControlType.FW_VERSION))
+                if (msg.BasicSensorInfo.ContainsKey(ControlType.FirmwareVersion))
                 {
-                    FirmwareVersion = ((VersionReceiveData)(msg.BasicSensorInfo[ControlType.FW_VERSION])).Version;
+                    FirmwareVersion = ((VersionReceiveData)(msg.BasicSensorInfo[ControlType.FirmwareVersion])).Version;
                 }
                 else
                 {
                     FirmwareVersion = "";
                 }
-                // Geometry comes from the CURVE_SPEC entry. Without it only SensorType is reset to
+                // Geometry comes from the SensorInfo entry. Without it only SensorType is reset to
                 // UNKNOWN, and row, column and frame size keep their previous values.
-                if (msg.BasicSensorInfo.ContainsKey(ControlType.CURVE_SPEC))
+                if (msg.BasicSensorInfo.ContainsKey(ControlType.SensorInfo))
                 {
-                    SensorInfoReceiveData sensorData = ((SensorInfoReceiveData)(msg.BasicSensorInfo[ControlType.CURVE_SPEC]));
+                    SensorInfoReceiveData sensorData = ((SensorInfoReceiveData)(msg.BasicSensorInfo[ControlType.SensorInfo]));
                     SensorType = sensorData.Type;
                     SensorColumn = sensorData.SensorCol;
                     SensorRow = sensorData.SensorRow;
@@ -144,7 +144,11 @@ namespace Torlanex.TestView.ViewModels
                     }
                     else
                     {
-                        MPTestViewModel.ResourceViewModelInstance.TestItemVisibilityChanged = true;
+                        // Only the MP page has test items; in FRR/FAR mode MainVM is no MPTestViewModel.
+                        if (MPTestViewModel.ResourceViewModelInstance is MPTestViewModel mpViewModel)
+                        {
+                            mpViewModel.TestItemVisibilityChanged = true;
+                        }
                         break;
                     }
                     // While the session stays invalid, attempts are spaced by 30 seconds plus the
@@ -186,7 +190,7 @@ namespace Torlanex.TestView.ViewModels
             }
         }
         /// <summary>
-        /// SensorRow, SensorColumn and FrameSize stay 0 until a CURVE_SPEC entry arrives.
+        /// SensorRow, SensorColumn and FrameSize stay 0 until a SensorInfo entry arrives.
         /// </summary>
         private int row = 0;
         public int SensorRow

@@ -12,6 +12,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
@@ -24,7 +25,6 @@ using Torlanex.Warpper;
 using Microsoft.Win32;
 using WinBioNET;
 using WinBioNET.Enums;
-using DataFileFormatExtension = Torlanex.TestCore.DataFileFormatExtension;
 using Directory = System.IO.Directory;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 
@@ -239,6 +239,20 @@ namespace Torlanex.TestView.ViewModels
             { CommandType = CommandType.ImportEvk };
 
             ImportEvkActionCommand = new RelayCommand(ImportEvkAction);
+
+            // Shows in the report the log that the last FRR run (or otherwise FAR run) saved.
+            ViewLogCommand = new RelayCommand(() =>
+            {
+                string file = Path.Combine(TestConfig.Instance.StartupPath, ViewModel.CurrentCommandType == CommandType.FRR ? "frrlog.log" : "farlog.log");
+                if (File.Exists(file))
+                {
+                    ViewModel.LoadLogToViewAction(new FlowDocument(new Paragraph(new Run(File.ReadAllText(file)))));
+                }
+                else
+                {
+                    LogEntry.Instance.WriteScreenMessage($"No saved log {file}", LogLevel.Warning);
+                }
+            });
         }
 
         /// <summary>
@@ -363,13 +377,29 @@ namespace Torlanex.TestView.ViewModels
             }
         }
 
+        /// <summary>
+        /// Deletes the selected finger's template of every enrolled identity.
+        /// </summary>
         private void DeleteTemplateByIdentity()
         {
+            int count = 0;
+            foreach (var identity in Fingerprint.Instance.EnrollmentIdentitys)
+            {
+                if (Fingerprint.Instance.DeleteTemplate(identity, ViewModel.SubType.SubType))
+                {
+                    count++;
+                }
+            }
+            LogEntry.Instance.WriteScreenMessage($"Deleted {count} template(s) of {ViewModel.SubType}");
         }
 
+        /// <summary>
+        /// Deletes the template database; the unit starts again with none.
+        /// </summary>
         private void ClearTemplate()
         {
-
+            Fingerprint.Instance.ClearPrivatePool();
+            LogEntry.Instance.WriteScreenMessage("Template database cleared");
         }
 
         /// <summary>
@@ -520,7 +550,7 @@ namespace Torlanex.TestView.ViewModels
 
             // The final message is logged at Info, while the per-file failures above use
             // WriteScreenMessage's default level.
-            LogEntry.Instance.WriteScreenMessage($"All import completed...", LogLevel.Info);
+            LogEntry.Instance.WriteScreenMessage($"All import completed...", LogLevel.Inforamtion);
             Application.Current?.DoEvents();
         }
 

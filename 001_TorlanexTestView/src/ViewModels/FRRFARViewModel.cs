@@ -252,22 +252,22 @@ namespace Torlanex.TestView.ViewModels
 
         public FRRFARViewModel()
         {
-            // Verification and capture completions re-enable the flat button. An enroll completion
-            // closes the right panel and saves the log to frrlog.log when the current command is
-            // FRR, otherwise to farlog.log, in the TestConfig startup folder. Other completion
-            // types are ignored.
+            // A capture's end (Type is its CommandType) re-enables the flat buttons. The end of a
+            // FAR or FRR run (Type is ControlType.FARFRR) closes the right panel and saves the log
+            // to frrlog.log when the current command is FRR, otherwise to farlog.log, in the
+            // TestConfig startup folder. Other completion types are ignored.
             Messenger.Default.Register<FRRFARTestCompleteMessage>(this, e =>
             {
-                if (e.Type == CommandType.GENUINE_VERIFY || e.Type == CommandType.MPCAPTURE)
+                if (e.Type == (int)CommandType.CaptureSample || e.Type == (int)CommandType.CaptureTemplate)
                 {
                     FlatButtonEnable = true;
                 }
-                else if (e.Type == CommandType.Enroll)
+                else if (e.Type == (int)ControlType.FARFRR)
                 {
                     Commands.RightPanleExpandOrClose(false);
                     string info = CurrentCommandType == CommandType.FRR ? "frrlog.log" : "farlog.log";
                     string filePath = Path.Combine(Singleton<TestConfig>.Instance.StartupPath, info);
-                    // The view must assign SaveLogToFileAction before any enroll completion
+                    // The view must assign SaveLogToFileAction before any FAR/FRR completion
                     // arrives, because it is called here without a check.
                     SaveLogToFileAction(filePath);
                 }

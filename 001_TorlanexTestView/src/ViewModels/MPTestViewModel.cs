@@ -87,7 +87,7 @@ namespace Torlanex.TestView.ViewModels
                 RaisePropertyChanged(() => IsPerformanceTest);
                 // There is no equality check, so every assignment writes the choice straight
                 // through to the shared execution map.
-                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.TEST_GET_FINGER_IMAGE_PER] = value;
+                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.Performance] = value;
                 // Only a true value clears flatness and calibration. Their setters then run with
                 // false, so the clearing does not bounce back. Checking performance leaves the
                 // performance entry true and the flatness and calibration entries false.
@@ -108,7 +108,7 @@ namespace Torlanex.TestView.ViewModels
             {
                 isFlatEndTest = value;
                 RaisePropertyChanged(() => IsFlatEndTest);
-                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.FLATNESS_TEST_FLATANDCAPTURE] = value;
+                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.FlatEnd] = value;
                 // Mirrors IsPerformanceTest: checking flatness clears performance and calibration,
                 // both in the properties and in the map.
                 if (value)
@@ -132,7 +132,7 @@ namespace Torlanex.TestView.ViewModels
             {
                 isSPITest = value;
                 RaisePropertyChanged(() => IsSPITest);
-                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.SENSOR_READ_WRITE] = value;
+                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.SPI] = value;
             }
         }
 
@@ -145,7 +145,7 @@ namespace Torlanex.TestView.ViewModels
             {
                 isResetTest = value;
                 RaisePropertyChanged(() => IsResetTest);
-                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.TEST_RESET_PIN] = value;
+                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.Reset] = value;
             }
         }
 
@@ -158,7 +158,7 @@ namespace Torlanex.TestView.ViewModels
             {
                 isOpenShortTest = value;
                 RaisePropertyChanged(() => IsOpenShortTest);
-                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.JUDGE_OPENORSHORT] = value;
+                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.PixelOpenShort] = value;
             }
         }
 
@@ -171,7 +171,7 @@ namespace Torlanex.TestView.ViewModels
             {
                 isGPIOTest = value;
                 RaisePropertyChanged(() => IsGPIOTest);
-                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.GPIO_HIGH_LOW_LEVEL] = value;
+                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.GPIO] = value;
             }
         }
 
@@ -184,7 +184,7 @@ namespace Torlanex.TestView.ViewModels
             {
                 isCaliParameterTest = value;
                 RaisePropertyChanged(() => IsCaliParameterTest);
-                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.GET_CORRECT] = value;
+                Singleton<TestConfig>.Instance.ActivityNeedExecuteMap[ControlType.CalibrateParameter] = value;
                 // This is the third member of the exclusive group: checking calibration clears
                 // performance and flatness.
                 if (value)
@@ -354,19 +354,19 @@ namespace Torlanex.TestView.ViewModels
                 CurrentExecuteActivityCount = msg.Current;
             });
 
-            // One command both starts and cancels, depending on Dispatcher.Status. CanStart clears
+            // One command both starts and cancels, depending on Dispatcher.Status. Stop (idle) clears
             // the previous report, runs the activities and logs a result read from ErrorFlag right
-            // after Invoke returns, true only for NO_ERROR. Busy cancels the run and logs a null
-            // result, and any other status does nothing.
+            // after Invoke returns, true only for Undefine (no flag set). Start (running) cancels the
+            // run and logs a null result, and any other status does nothing.
             StartCommand = new RelayCommand(() =>
             {
-                if (Singleton<Dispatcher>.Instance.Status == RunStatus.CanStart)
+                if (Singleton<Dispatcher>.Instance.Status == RunStatus.Stop)
                 {
                     Messenger.Default.Send(ClearReportMessage.Empty);
                     Singleton<Dispatcher>.Instance.Invoke();
-                    Singleton<LogEntry>.Instance.WriteCustomResult(Singleton<Dispatcher>.Instance.ErrorFlag == ErrorFlag.NO_ERROR);
+                    Singleton<LogEntry>.Instance.WriteCustomResult(Singleton<Dispatcher>.Instance.ErrorFlag == ErrorFlag.Undefine);
                 }
-                else if (Singleton<Dispatcher>.Instance.Status == RunStatus.Busy)
+                else if (Singleton<Dispatcher>.Instance.Status == RunStatus.Start)
                 {
                     Singleton<Dispatcher>.Instance.Cancel();
                     Singleton<LogEntry>.Instance.WriteCustomResult(null);
@@ -381,13 +381,13 @@ namespace Torlanex.TestView.ViewModels
             {
                 switch (type)
                 {
-                    case ControlType.TEST_GET_FINGER_IMAGE_PER:
+                    case ControlType.Performance:
                         return PerformanceTimeout;
-                    case ControlType.FLATNESS_TEST_FLATANDCAPTURE:
+                    case ControlType.FlatEnd:
                         return FlatEndTimeout;
-                    case ControlType.TEST_RESET_PIN:
+                    case ControlType.Reset:
                         return ResetTimeout;
-                    case ControlType.GET_CORRECT:
+                    case ControlType.CalibrateParameter:
                         return CaliParameterTimeout;
                     default:
                         return 0;
@@ -513,14 +513,14 @@ namespace Torlanex.TestView.ViewModels
 
                 // Check boxes are refreshed from TestConfig, not from this XML. Setting one
                 // exclusive test true clears the others, so when several of flatness, performance
-                // and calibration read back true, the last one assigned true stays checked.
-                IsFlatEndTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.FLATNESS_TEST_FLATANDCAPTURE);
-                IsPerformanceTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.TEST_GET_FINGER_IMAGE_PER);
-                IsSPITest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.SENSOR_READ_WRITE);
-                IsResetTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.TEST_RESET_PIN);
-                IsOpenShortTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.JUDGE_OPENORSHORT);
-                IsGPIOTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.GPIO_HIGH_LOW_LEVEL);
-                IsCaliParameterTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.GET_CORRECT);
+                // and calibration read back true, the first one assigned true stays checked.
+                IsFlatEndTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.FlatEnd);
+                IsPerformanceTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.Performance);
+                IsSPITest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.SPI);
+                IsResetTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.Reset);
+                IsOpenShortTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.PixelOpenShort);
+                IsGPIOTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.GPIO);
+                IsCaliParameterTest = Singleton<TestConfig>.Instance.GetIsNeedExecute(ControlType.CalibrateParameter);
             }
         }
     }

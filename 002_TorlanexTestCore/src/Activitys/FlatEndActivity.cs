@@ -85,7 +85,7 @@ namespace Torlanex.TestCore.Activitys
                 if (!combineActivitys[(int)FlatEndTestStep.Base].Start())
                     return false;
 
-                if (!combineActivitys[(int)FlatEndTestStep.Down].Start())
+                if (!combineActivitys[(int)FlatEndTestStep.WaitForFlat].Start())
                     return false;
 
                 Singleton<LogEntry>.Instance.WriteScreenMessage("  Please Touch Sensor...", LogLevel.Inforamtion);
@@ -130,7 +130,7 @@ namespace Torlanex.TestCore.Activitys
                         return false;
                     }
 
-                    if (!combineActivitys[(int)FlatEndTestStep.Up].Start())
+                    if (!combineActivitys[(int)FlatEndTestStep.ImageFDTdown].Start())
                         return false;
                 }
                 catch (Exception ex)
@@ -327,8 +327,8 @@ namespace Torlanex.TestCore.Activitys
             combineActivitys = new Activity[Enum.GetValues(typeof(FlatEndTestStep)).Length];
 
             combineActivitys[(int)FlatEndTestStep.Base] = new BaseActivity();
-            combineActivitys[(int)FlatEndTestStep.Up] = new ImageFDTdownActivity();
-            combineActivitys[(int)FlatEndTestStep.Down] = new FDTDownActivity();
+            combineActivitys[(int)FlatEndTestStep.ImageFDTdown] = new ImageFDTdownActivity();
+            combineActivitys[(int)FlatEndTestStep.WaitForFlat] = new FDTDownActivity();
             combineActivitys[(int)FlatEndTestStep.Result] = new ResultActivity();
             combineActivitys[(int)FlatEndTestStep.Clean] = new CleanActivity();
         }

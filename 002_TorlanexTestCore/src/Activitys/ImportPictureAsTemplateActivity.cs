@@ -94,7 +94,7 @@ namespace Torlanex.TestCore.Activitys
                     (ReceiveParameters as ImportPicAsTemplateReceiveData).ErrorAction = ImportPicActionType.Start;
                     importSuccess = false;
                     Torlanex.Warpper.Singleton<Torlanex.Warpper.LogEntry>.Instance.WriteScreenMessage("Import prepare action failed!",
-                        Torlanex.Warpper.LogLevel.Error);
+                        LogLevel.Error);
                 }
                 else
                 {
@@ -116,7 +116,7 @@ namespace Torlanex.TestCore.Activitys
                             receiveParameters.ErrorFileName = file;
                             Torlanex.Warpper.Singleton<Torlanex.Warpper.LogEntry>.Instance.WriteScreenMessage(
                                 string.Format("Import {0} failed! OperationStatus: {1}", System.IO.Path.GetFileName(file), ReceiveParameters.OperationStatus),
-                                Torlanex.Warpper.LogLevel.Warning);
+                                LogLevel.Warning);
                         }
                         else
                         {
@@ -133,13 +133,13 @@ namespace Torlanex.TestCore.Activitys
                             importSuccess = false;
                             Torlanex.Warpper.Singleton<Torlanex.Warpper.LogEntry>.Instance.WriteScreenMessage(
                                 string.Format("Commit to template database failed! OperationStatus: {0}", ReceiveParameters.OperationStatus),
-                                Torlanex.Warpper.LogLevel.Error);
+                                LogLevel.Error);
                         }
                         else
                         {
                             id = (ReceiveParameters as ImportPicAsTemplateReceiveData).Identity;
                             Torlanex.Warpper.Singleton<Torlanex.Warpper.LogEntry>.Instance.WriteScreenMessage("Commit Success",
-                                                Torlanex.Warpper.LogLevel.Inforamtion);
+                                                LogLevel.Inforamtion);
                             if (importSuccess && cancelFlag)
                             {
                                 Monitor.Exit(lockobj);

@@ -42,7 +42,7 @@ namespace Torlanex.TestCore.Activitys
 
         protected override bool StartCore()
         {
-            if (ActionType == TemplateActionType.Wait)
+            if (ActionType == TemplateActionType.QueryGuid)
             {
                 var gList = new List<System.Guid>();
                 var subList = new List<WinBioBiometricSubType>();

@@ -60,6 +60,8 @@ namespace Torlanex.Warpper
 
         private object lockobj = new object();
         private static string logfile;
+        private StreamWriter logWriter;
+        private string logWriterFile;
         /// <summary>
         /// Set by the first Dispose call so that an explicit Dispose followed by the finalizer
         /// closes the session only once.
@@ -1393,12 +1395,34 @@ namespace Torlanex.Warpper
         }
         #region private
 
+        /// <summary>
+        /// Appends the message as a line to the SetDebugLogFile file (nothing when none is set);
+        /// lines are buffered until FlushLog.
+        /// </summary>
         public void WriteLog(string message)
         {
+            lock (lockobj)
+            {
+                if (logfile == null)
+                {
+                    return;
+                }
+                if (logWriter == null || logWriterFile != logfile)
+                {
+                    logWriter?.Dispose();
+                    logWriter = new StreamWriter(new FileStream(logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
+                    logWriterFile = logfile;
+                }
+                logWriter.WriteLine(message);
+            }
         }
 
         public void FlushLog()
         {
+            lock (lockobj)
+            {
+                logWriter?.Flush();
+            }
         }
 
         /// <summary>

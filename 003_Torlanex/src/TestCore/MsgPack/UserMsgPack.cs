@@ -24,7 +24,7 @@ namespace Torlanex.TestCore.MsgPack
             // the queue is empty.
             while (true)
             {
-                if (this.unpacker.IsEmpty)
+                if (this.unpacker.IsEmpty())
                 {
                     break;
                 }
@@ -34,7 +34,7 @@ namespace Torlanex.TestCore.MsgPack
                 var key = KeyEncoding.GetString(this.unpacker.ElementsQueue.Dequeue()).TrimEnd(new[] {'\0'});
                 // A key with no value after it ends the read; that key is dropped rather than
                 // stored with an empty value.
-                if (this.unpacker.IsEmpty)
+                if (this.unpacker.IsEmpty())
                 {
                     break;
                 }
