@@ -8,6 +8,7 @@ namespace Torlanex.TestCore.Activitys
     /// <summary>
     /// Class SampleInfo.
     /// </summary>
+    [Serializable]
     public abstract class SampleInfo
     {
         /// <summary>
@@ -90,6 +91,7 @@ namespace Torlanex.TestCore.Activitys
     /// <summary>
     /// Class TemplateSampleInfo.
     /// </summary>
+    [Serializable]
     public class TemplateSampleInfo : SampleInfo
     {
         /// <summary>
@@ -144,6 +146,7 @@ namespace Torlanex.TestCore.Activitys
     /// <summary>
     /// Class CaptureSampleInfo.
     /// </summary>
+    [Serializable]
     public class CaptureSampleInfo : SampleInfo
     {
         ///<remarks>Gets a value indicating whether this instance holds at least 15 samples.</remarks>

@@ -1312,7 +1312,7 @@ namespace Torlanex.Warpper
         /// </summary>
         void identityCallback(IntPtr identifyCallbackContext, WinBioErrorCode operationStatus, int unitId, IntPtr identify, WinBioBiometricSubType subFactor, WinBioRejectDetail rejectDetail)
         {
-            if (identify.ToInt32() > 0)
+            if (identify != IntPtr.Zero)
             {
                 var identity = WinBioIdentity.FromBytes(MarshalConversion.ReadBytes(identify, 0, 76));
                 identityTuple = Tuple.Create(operationStatus, unitId, identity, rejectDetail);
