@@ -214,7 +214,7 @@ namespace Torlanex.TestView.RightContent
             {
                 LogEntry.Instance.WriteScreenMessage(
                    string.Format("Start capture {0} failed, ErrorCode: {1}", this.MessageString, errorCode.ToString()),
-                   LogLevel.Error);
+                   LogLevel.LOG_ERROR);
                 return null;
             }
             try
@@ -264,7 +264,7 @@ namespace Torlanex.TestView.RightContent
             {
                 LogEntry.Instance.WriteScreenMessage(
                     @"System Templates Is Registe Full!",
-                    LogLevel.Error);
+                    LogLevel.LOG_ERROR);
                 this.CanRestart = true;
 
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -290,7 +290,7 @@ namespace Torlanex.TestView.RightContent
                         string.Format(
                          "The {0} exists capture progress canceled!",
                         MessageString),
-                        LogLevel.Inforamtion);
+                        LogLevel.LOG_INFO);
 
                     this.CanRestart = true;
 
@@ -314,7 +314,7 @@ namespace Torlanex.TestView.RightContent
                 {
                     LogEntry.Instance.WriteScreenMessage(
                       @"Set max template max number failed!",
-                      LogLevel.Error);
+                      LogLevel.LOG_ERROR);
                     this.CanRestart = true;
 
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -333,7 +333,7 @@ namespace Torlanex.TestView.RightContent
                                string.Format(
                                 "Start capture {0}, please place you finger on sensor....",
                                this.MessageString),
-                               LogLevel.Warning);
+                               LogLevel.LOG_WARN);
 
             // Both are reset before the background task starts, so a cancel left over from an
             // earlier run cannot stop this one.
@@ -351,7 +351,7 @@ namespace Torlanex.TestView.RightContent
                 {
                     LogEntry.Instance.WriteScreenMessage(
                         string.Format("Start capture {0} failed, ErrorCode: {1}", this.MessageString, errorCode.ToString()),
-                        LogLevel.Error);
+                        LogLevel.LOG_ERROR);
                     CanRestart = true;
 
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -400,7 +400,7 @@ namespace Torlanex.TestView.RightContent
                         {
                             LogEntry.Instance.WriteScreenMessage(
                                 @"Application encountered an error!",
-                                LogLevel.Inforamtion);
+                                LogLevel.LOG_INFO);
                             break;
                         }
 
@@ -423,7 +423,7 @@ namespace Torlanex.TestView.RightContent
                                 {
                                     LogEntry.Instance.WriteScreenMessage(
                                         @"Bad capture, you should recapture image.",
-                                        LogLevel.Warning);
+                                        LogLevel.LOG_WARN);
                                 }
                             }
                             else
@@ -449,14 +449,14 @@ namespace Torlanex.TestView.RightContent
                             {
                                 LogEntry.Instance.WriteScreenMessage(
                                     string.Format("Frame Capture OK, Swipe Count: {0}.", SampleCount),
-                                    LogLevel.Inforamtion);
+                                    LogLevel.LOG_INFO);
                             }
                         }
                         else
                         {
                             LogEntry.Instance.WriteScreenMessage(
                                 string.Format("Error occurred: {0}, sample failed!", sample.OperationStatus),
-                                LogLevel.Warning);
+                                LogLevel.LOG_WARN);
                         }
 
                         // Any status other than success, 0x80098008 or 0x80098026 ends the loop.
@@ -486,7 +486,7 @@ namespace Torlanex.TestView.RightContent
                 // still saved.
                 if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
                 {
-                    LogEntry.Instance.WriteScreenMessage(@"Start Fetch Capture Data From Driver.", LogLevel.Inforamtion);
+                    LogEntry.Instance.WriteScreenMessage(@"Start Fetch Capture Data From Driver.", LogLevel.LOG_INFO);
                     foreach (var sampleInfo in listCapture)
                     {
                         var sample = Fingerprint.Instance.FetchSampleData();
@@ -500,12 +500,12 @@ namespace Torlanex.TestView.RightContent
                 if (this.cancelFlag)
                 {
                     LogEntry.Instance.WriteScreenMessage(
-                       string.Format("Capture {0} is Canceled", this.MessageString), LogLevel.Warning);
+                       string.Format("Capture {0} is Canceled", this.MessageString), LogLevel.LOG_WARN);
                 }
                 else
                 {
                     LogEntry.Instance.WriteScreenMessage(
-                        string.Format("Capture {0} Complete, Total Sample: {1}", this.MessageString, this.SampleCount), LogLevel.Success);
+                        string.Format("Capture {0} Complete, Total Sample: {1}", this.MessageString, this.SampleCount), LogLevel.LOG_COMPLETED);
                 }
 
                 // Invoke is synchronous, so CanRestart is already true before the completion
@@ -539,7 +539,7 @@ namespace Torlanex.TestView.RightContent
                     String.Format(
                      "Capture {0} progress canceld!",
                     MessageString),
-                    LogLevel.Warning);
+                    LogLevel.LOG_WARN);
             }
         }
 
@@ -556,7 +556,7 @@ namespace Torlanex.TestView.RightContent
             {
                 LogEntry.Instance.WriteScreenMessage(
                     @"No Capture Data Sample!",
-                    LogLevel.Inforamtion);
+                    LogLevel.LOG_INFO);
                 return;
             }
 
@@ -568,7 +568,7 @@ namespace Torlanex.TestView.RightContent
                     sampleCount,
                     sample.Quality,
                     sample.Coverage),
-                    LogLevel.Inforamtion);
+                    LogLevel.LOG_INFO);
             }
             else
             {
@@ -578,7 +578,7 @@ namespace Torlanex.TestView.RightContent
                     sampleCount,
                     sample.Quality,
                     sample.Coverage),
-                    LogLevel.Warning);
+                    LogLevel.LOG_WARN);
             }
 
             var folder = FRRFARViewModel.ResourceViewModelInstance.CurrentFolderInfo;

@@ -550,7 +550,7 @@ namespace Torlanex.TestView.ViewModels
 
             // The final message is logged at Info, while the per-file failures above use
             // WriteScreenMessage's default level.
-            LogEntry.Instance.WriteScreenMessage($"All import completed...", LogLevel.Inforamtion);
+            LogEntry.Instance.WriteScreenMessage($"All import completed...", LogLevel.Info);
             Application.Current?.DoEvents();
         }
 

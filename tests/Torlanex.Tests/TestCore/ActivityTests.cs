@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using Torlanex.TestCore;
 using Torlanex.TestCore.Activitys;
 using Torlanex.Warpper;
@@ -39,6 +41,32 @@ namespace Torlanex.Tests.TestCore
                 Fingerprint.Instance.SensorType = SensorType.Sensor_None0;
                 Assert.False(new SPIActivity().Start());
                 Assert.False(File.Exists(unit.Path("control-22.sent")));
+            }
+        }
+
+        [Fact]
+        public void EnrollmentIdentitys_AreTheTemplatesTheUnitReports()
+        {
+            using (var unit = new StubUnit())
+            {
+                unit.Open();
+                StubUnit.ResetSingleton<Dispatcher>();
+                Assert.NotNull(Dispatcher.Instance);
+                Assert.Empty(Fingerprint.Instance.EnrollmentIdentitys);
+
+                var guids = new Guid[TemplateReceiveData.MAX_TEMPLATE];
+                guids[0] = Guid.NewGuid();
+                guids[1] = Guid.NewGuid();
+                DispatcherTests.Reply(unit, ControlType.Template, new TemplateReceiveData
+                {
+                    OperationStatus = WinBioErrorCode.Ok,
+                    TotalTemplateSize = 2,
+                    TemplateSize = 2,
+                    TemplateGuid = guids,
+                    SubType = new WinBioBiometricSubType[TemplateReceiveData.MAX_TEMPLATE]
+                });
+                Assert.Equal(new[] { guids[0], guids[1] }, Fingerprint.Instance.EnrollmentIdentitys.Select(identity => identity.TemplateGuid).ToArray());
+                Assert.Equal(TemplateActionType.QueryGuid, DispatcherTests.Sent<TemplateSendData>(unit, ControlType.Template).ActionType);
             }
         }
     }
