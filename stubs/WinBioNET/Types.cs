@@ -1,5 +1,5 @@
 // Stand-in for the WinBioNET wrapper's small types and for the Windows Biometric Service's settings and state.
-// What the simulated unit answers is read from files in WINBIO_STUB_DIR (see the notes' STANDIN.md).
+// What the simulated unit answers is read from files in WINBIO_STUB_DIR (see README.md, "Preparing what the unit answers").
 using System;
 using System.Collections;
 using System.IO;

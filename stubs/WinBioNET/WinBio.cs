@@ -1,6 +1,6 @@
 // Stand-in for the WinBioNET wrapper's WinBio calls, the Windows Biometric Service and one fingerprint unit.
 // Sessions, handles and unit locks live in memory; units, touches on the sensor, control replies and template
-// databases are files in WINBIO_STUB_DIR, read at each call (see the notes' STANDIN.md).
+// databases are files in WINBIO_STUB_DIR, read at each call (see README.md, "Preparing what the unit answers").
 using System;
 using System.Collections.Generic;
 using System.IO;

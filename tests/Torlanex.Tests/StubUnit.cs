@@ -1,5 +1,5 @@
 // Test helper: a fresh, temporary WINBIO_STUB_DIR for the WinBioNET and SetupAPI stand-ins (what its
-// files mean: notes STANDIN.md), and the state that outlives a test reset. Use one per test:
+// files mean: README.md), and the state that outlives a test reset. Use one per test:
 //
 //   using (var unit = new StubUnit())              // empty temp folder, WINBIO_STUB_DIR set to it, the
 //   {                                              // service running, a new Fingerprint instance
