@@ -478,7 +478,14 @@ namespace Torlanex.TestView.ViewModels
 
             LogEntry.Instance.WriteScreenMessage($"Start import templates...");
             var srcTemplateFinges = Directory.GetDirectories(sourceTemplatePath);
-            var format = new DataFileFormat();
+            // The header carries the connected sensor's geometry and type; an EVK export has no
+            // quality or coverage, so those stay 0.
+            var format = new DataFileFormat
+            {
+                Width = (UInt16)ViewModel.CommonModel.SensorColumn,
+                Height = (UInt16)ViewModel.CommonModel.SensorRow,
+                SensorType = (UInt16)ViewModel.CommonModel.SensorType
+            };
             // Lets pending UI work run between steps so screen log lines appear during the long
             // loops; the ?. call skips it when there is no current Application.
             Application.Current?.DoEvents();
