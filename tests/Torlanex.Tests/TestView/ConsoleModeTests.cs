@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using Torlanex.TestCore;
 using Torlanex.TestCore.Activitys;
 using Torlanex.TestView;
@@ -32,20 +33,26 @@ namespace Torlanex.Tests.TestView
         [Fact]
         public void UnitTestMode_SendsTheCommandLineToTheUnitAndExitsWithItsResult()
         {
+            // TestConfig.UnitTestLogFile of the program run here, beside it
+            string log = Path.GetDirectoryName(typeof(Program).Assembly.Location) + "\\unittest.log";
+            File.Delete(log);
             using (var unit = new StubUnit())
             {
                 Reply(unit, ControlType.UnitTest, new UnitTestReceiveData { OperationStatus = WinBioErrorCode.S_OK });
                 Reply(unit, ControlType.QueryTestResult, new UnitTestReceiveData { OperationStatus = WinBioErrorCode.S_OK });
-                Assert.Equal(0, Run(out string output, "-unittest", "1234", "21381", "tee"));
-                Assert.Contains("Unit test PASS", output);
+                Assert.Equal(0, Run(out string passed, "-unittest", "1234", "21381", "tee"));
+                Assert.Contains("Unit test PASS", passed);
                 var sent = Sent<UnitTestSendData>(unit, ControlType.UnitTest);
                 Assert.Equal(new object[] { "1234", "21381", DriverEnviroment.TEE }, new object[] { sent.BuildNumber, sent.ProductId, sent.Enviroment });
 
                 Reply(unit, ControlType.QueryTestResult, new UnitTestReceiveData { OperationStatus = (WinBioErrorCode)unchecked((int)0x80004005) });
-                Assert.Equal(1, Run(out output, "-unittest", "1234", "21381", "REE"));
+                Assert.Equal(1, Run(out string output, "-unittest", "1234", "21381", "REE"));
                 Assert.Contains("Unit test FAIL", output);
+                Assert.Contains("UnitTest Engine", output);
+                Assert.Equal(passed + output, File.ReadAllText(log));
 
                 Assert.Equal(2, Run(out output, "-unittest", "1234", "21381", "SGX"));
+                Assert.Equal(2, Run(out output, "-unittest", "1234", "21381", "7"));
             }
         }
     }
