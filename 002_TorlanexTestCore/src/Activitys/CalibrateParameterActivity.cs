@@ -229,7 +229,7 @@ namespace Torlanex.TestCore.Activitys
                     return false;
                 }
                 Singleton<LogEntry>.Instance.WriteScreenMessage("  Please Touch Sensor...", LogLevel.Inforamtion);
-                var addInfo = string.Format(", Try Count: {0}", RetryCount + 1);
+                var addInfo = string.Format(", Try Count: {0}", CurrentRetryCount + 1);
                 var mView = new PopupMessageView
                 {
                     PopueMessage = string.Format("Please Touch Sensor{0}...", CurrentRetryCount > 0 ? addInfo : "")

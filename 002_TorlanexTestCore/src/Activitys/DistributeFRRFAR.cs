@@ -193,13 +193,13 @@ namespace Torlanex.TestCore.Activitys
 
         public void Heartbeat(Guid guid)
         {
-            if (!ClientMap.ContainsKey(guid))
-            {
-                return;
-            }
-
             lock (lockobj)
             {
+                if (!ClientMap.ContainsKey(guid))
+                {
+                    return;
+                }
+
                 ClientMap[guid].HeatbeatTime = DateTime.Now;
             }
         }
@@ -263,7 +263,9 @@ namespace Torlanex.TestCore.Activitys
         public bool FetchTaskFileData(string fileName, out byte[] buffer)
         {
             buffer = null;
-            if (File.Exists(fileName))
+            // Only the sample and template files of the FRR/FAR folder are handed out.
+            string root = Path.GetFullPath(Singleton<TestConfig>.Instance.FarFrrRootPath);
+            if (Path.GetFullPath(fileName).StartsWith(root, StringComparison.OrdinalIgnoreCase) && File.Exists(fileName))
             {
                 buffer = File.ReadAllBytes(fileName);
                 return true;
@@ -274,23 +276,29 @@ namespace Torlanex.TestCore.Activitys
 
         internal void DispatchTask(FRRFARTask task)
         {
-            foreach (var c in ClientMap.Keys)
+            lock (lockobj)
             {
-                if (!TaskMap.ContainsKey(c))
+                foreach (var c in ClientMap.Keys)
                 {
-                    TaskMap.Add(c, task);
-                    return;
+                    if (!TaskMap.ContainsKey(c))
+                    {
+                        TaskMap.Add(c, task);
+                        return;
+                    }
                 }
             }
         }
 
         internal bool HasIdleClient()
         {
-            foreach (var c in ClientMap.Keys)
+            lock (lockobj)
             {
-                if (!TaskMap.ContainsKey(c))
+                foreach (var c in ClientMap.Keys)
                 {
-                    return true;
+                    if (!TaskMap.ContainsKey(c))
+                    {
+                        return true;
+                    }
                 }
             }
 

@@ -90,7 +90,7 @@ namespace Torlanex.TestCore.Activitys
 
                 Singleton<LogEntry>.Instance.WriteScreenMessage("  Please Touch Sensor...", LogLevel.Inforamtion);
 
-                var messageString = $", Try Count: {RetryCount + 1}";
+                var messageString = $", Try Count: {CurrentRetryCount + 1}";
                 var popupMessageView = new PopupMessageView();
                 popupMessageView.PopueMessage = $"Please Touch Sensor{(CurrentRetryCount > 0 ? messageString : "")}...";
                 popupMessageView.Show();

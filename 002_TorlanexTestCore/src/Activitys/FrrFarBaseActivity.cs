@@ -155,7 +155,7 @@ namespace Torlanex.TestCore.Activitys
 
                 TotalCount = (int)samplecount;
 
-                TimeSpan averagespan = TimeSpan.FromMilliseconds(costspan.TotalMilliseconds / samplecount);
+                TimeSpan averagespan = TimeSpan.FromMilliseconds(costspan.TotalMilliseconds / Math.Max(samplecount, 1));
                 Singleton<LogEntry>.Instance.WriteScreenMessage(String.Format("Total cost time: {0}, each identify time cost: {1}", costspan.ToString(), averagespan.ToString()), LogLevel.Warning);
             }
             else

@@ -56,6 +56,7 @@ namespace Torlanex.TestCore.Activitys
                 try
                 {
                     runflag = false;
+                    startFlag = false;
                     thread.Abort();
                     thread = null;
                 }

@@ -86,7 +86,7 @@ namespace Torlanex.TestCore.Activitys
                 if (data.Data == null)
                     return false;
                 var testResult = data.Data[0];
-                return true;
+                return testResult == 0;
             }
             else
             {
@@ -116,7 +116,7 @@ namespace Torlanex.TestCore.Activitys
                 senddata.Length = (uint)senddata.Data.Length;
                 packer.Dispose();
                 if (base.Start()) {
-                    Application.SetSuspendState(PowerState.Suspend, true, true);
+                    Application.SetSuspendState(PowerState.Suspend, true, false);
                     endTest = true;
                     {
                         var packers = new MsgPacker();

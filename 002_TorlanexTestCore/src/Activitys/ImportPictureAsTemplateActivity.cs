@@ -82,6 +82,8 @@ namespace Torlanex.TestCore.Activitys
         protected override bool StartCore()
         {
             cancelFlag = false;
+            // Held while the import runs: Cancel's clean waits until the import has stopped.
+            Monitor.Enter(lockobj);
             bool importSuccess = false;
             Guid id = Guid.Empty;
             // Start
@@ -155,8 +157,9 @@ namespace Torlanex.TestCore.Activitys
                 Monitor.Exit(lockobj);
                 return false;
             }
-            importSuccess = CleanAction();
+            importSuccess = CleanAction() && importSuccess;
             (ReceiveParameters as ImportPicAsTemplateReceiveData).Identity = id;
+            Monitor.Exit(lockobj);
             return importSuccess;
         }
 
@@ -202,7 +205,6 @@ namespace Torlanex.TestCore.Activitys
         {
             if (!isExecute)
                 return;
-            Monitor.Enter(lockobj);
             cancelFlag = true;
             Task.Factory.StartNew(() => //开启一个线程通讯
             {

@@ -59,7 +59,7 @@ namespace Torlanex.TestCore.Activitys
                 if (!combineActivitys[0].Start())
                     return false;
                 Singleton<LogEntry>.Instance.WriteScreenMessage("  Please Touch Sensor...", LogLevel.Inforamtion);
-                string cnt = $", Try Count: {RetryCount + 1}";
+                string cnt = $", Try Count: {CurrentRetryCount + 1}";
                 PopupMessageView popupMessageView = null;
                 if (Application.Current != null)
                     popupMessageView = new PopupMessageView();

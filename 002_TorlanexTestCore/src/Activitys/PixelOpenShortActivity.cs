@@ -75,6 +75,10 @@ namespace Torlanex.TestCore.Activitys
                 }
                 PixelOpenShortStepFlowBaseActivity.sendData.Thre = (ushort)(CONSTANT_OPRN_SHORT_K_COEFFICIENCY * 26 * dacbackValue / 3);
             }
+            else
+            {
+                PixelOpenShortStepFlowBaseActivity.sendData.Thre = 320;
+            }
                 
 
             if (!combineActivitys[4].Start()) return false;
@@ -189,6 +193,10 @@ namespace Torlanex.TestCore.Activitys
                     else if (Singleton<Fingerprint>.Instance.SensorType == SensorType.Sensor_Sharp98S)
                     {
                         sendData.ThreNum = 30;
+                    }
+                    else
+                    {
+                        sendData.ThreNum = 25;
                     }
                     return sendData;
                 }

@@ -372,8 +372,8 @@ namespace Torlanex.TestCore.Customization
                 CaptureSampleResult result = new CaptureSampleResult();
                 result.OperationStatus = ReceiveParameters.OperationStatus;
 
-                //CaptureSample Failed
-                if (result.OperationStatus != WinBioErrorCode.WINBIO_OK)
+                //CaptureSample Failed; a bad capture is judged by the caller
+                if (result.OperationStatus != WinBioErrorCode.WINBIO_OK && result.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
                 {
                     result = null;
                 }

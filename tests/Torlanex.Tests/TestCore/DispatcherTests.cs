@@ -191,6 +191,45 @@ namespace Torlanex.Tests.TestCore
         }
 
         [Fact]
+        public void PixelOpenShort_AfterASharp98SUnit_SendsTheDefaultThresholdsAgain()
+        {
+            using (var unit = NewUnit())
+            {
+                Dispatcher.Instance.InvokeBasic();
+                AnswerMPSteps(unit);
+                Fingerprint.Instance.SensorType = SensorType.Sensor_Sharp98S;
+                Dispatcher.Instance.Invoke();
+                var openShort = Sent<MPTestPixelOpenShortSendData>(unit, ControlType.PixelOpenShort);
+                Assert.Equal(new[] { 343, 30 }, new int[] { openShort.Thre, openShort.ThreNum });
+
+                Fingerprint.Instance.SensorType = SensorType.G3213_A;
+                Dispatcher.Instance.Invoke();
+                openShort = Sent<MPTestPixelOpenShortSendData>(unit, ControlType.PixelOpenShort);
+                Assert.Equal(new[] { 320, 25 }, new int[] { openShort.Thre, openShort.ThreNum });
+            }
+        }
+
+        [Fact]
+        public void FullGpioTest_FailsOnTheUnitsFailureCode()
+        {
+            using (var unit = NewUnit())
+            {
+                var dynamicParams = File.ReadAllBytes(unit.Path("control-7.bin"));
+                Flag(dynamicParams, "isSupportFullGPIOTest");
+                unit.Write("control-7.bin", dynamicParams);
+                Dispatcher.Instance.InvokeBasic();
+                var reply = new UserDefineReceiveData { OperationStatus = WinBioErrorCode.Ok, Length = 1, Data = new byte[UserDefineSendData.MAX_DATA] };
+                Reply(unit, ControlType.GPIO, reply);
+                Assert.True(new GPIOActivity().Start());
+
+                reply.Data[0] = 1;
+                Reply(unit, ControlType.GPIO, reply);
+                Assert.False(new GPIOActivity().Start());
+                Assert.True(Dispatcher.Instance.ErrorFlag.HasFlag(ErrorFlag.GPIO));
+            }
+        }
+
+        [Fact]
         public void Cancel_EndsThePendingStepAndRunsNoFurtherOne()
         {
             using (var unit = NewUnit())

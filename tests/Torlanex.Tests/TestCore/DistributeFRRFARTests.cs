@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Remoting;
@@ -25,6 +26,8 @@ namespace Torlanex.Tests.TestCore
             DistributeFRRFAR.HandleTaskResultAction = r => { pushed = r; handled.Signal(); };
             DistributeFRRFAR.HandleRejectTaskAction = t => { rejected = t; handled.Signal(); };
             var server = new DistributeFRRFAR();
+            string sample = Path.Combine(TestConfig.Instance.FarFrrSamplePath, "fetch.dat");
+            string outside = Path.GetTempFileName();
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -57,6 +60,15 @@ namespace Torlanex.Tests.TestCore
                     Assert.True(client.PushTaskResult(id, new FRRFARTaskResult { Type = ControlType.FAR }, out msg));
                     Assert.False(client.PushTaskResult(Guid.NewGuid(), new FRRFARTaskResult(), out msg));
 
+                    // A client fetches the files of the FRR/FAR folder, and no other file.
+                    byte[] data;
+                    Directory.CreateDirectory(TestConfig.Instance.FarFrrSamplePath);
+                    File.WriteAllBytes(sample, new byte[] { 7 });
+                    Assert.True(client.FetchTaskFileData(sample, out data));
+                    Assert.Equal(new byte[] { 7 }, data);
+                    Assert.False(client.FetchTaskFileData(outside, out data));
+                    Assert.Null(data);
+
                     // A task still held by a client that leaves is handed back.
                     server.DispatchTask(new FRRFARTask { Type = ControlType.FRR });
                     Assert.True(client.DisConnect(id, out msg));
@@ -71,6 +83,8 @@ namespace Torlanex.Tests.TestCore
             finally
             {
                 DistributeFRRFAR.RunFlag = false;
+                File.Delete(sample);
+                File.Delete(outside);
                 RemotingServices.Disconnect(server);
                 ChannelServices.UnregisterChannel(channel);
             }

@@ -100,6 +100,18 @@ namespace Torlanex.Tests.TestCore
                 Assert.Equal((byte)WinBioBiometricSubType.WINBIO_FINGER_RIGHT_THUMB, sent.SubType);
                 Assert.Equal(80, sent.MaxNum);
                 Assert.Equal(template.Files[7], sent.PicturePath);
+
+                // Cancel stops the import after the file in hand and cleans up; the import has failed.
+                unit.Write($"control-{(int)ControlType.ImportPicAsTemplate}.delay", "100");
+                var importing = System.Threading.Tasks.Task.Run(() => import.Start());
+                while (import.ReceiveDatas.Count == 0)
+                {
+                    System.Threading.Thread.Sleep(10);
+                }
+                Assert.True(System.Threading.Tasks.Task.Run(() => import.Cancel()).Wait(10000));
+                Assert.False(importing.Result);
+                Assert.True(import.ReceiveDatas.Count < 8);
+                Assert.Equal(ImportPicActionType.Clean, DispatcherTests.Sent<ImportPicAsTemplateSendData>(unit, ControlType.ImportPicAsTemplate).ActionType);
             }
         }
 
