@@ -103,6 +103,7 @@ namespace Torlanex.Tests.TestCore
 
                 // Cancel stops the import after the file in hand and cleans up; the import has failed.
                 unit.Write($"control-{(int)ControlType.ImportPicAsTemplate}.delay", "100");
+                import.ReceiveDatas.Clear();
                 var importing = System.Threading.Tasks.Task.Run(() => import.Start());
                 while (import.ReceiveDatas.Count == 0)
                 {
