@@ -3,8 +3,8 @@
  * thread. A LookupModel is given its Path and pushed to LookupModelImageLoader. The loader's
  * single background thread fills in the display name, creation time and size. It then builds the
  * BitmapImage on the UI dispatcher and assigns it to Image so bindings update. Push and the worker
- * share the queue under lockobj, and the worker suspends itself on an empty queue until Push
- * resumes it. FingerNameModel separately turns a full path into a list entry that shows only the
+ * share the queue under lockobj, and the worker waits on an empty queue until Push
+ * pulses it. FingerNameModel separately turns a full path into a list entry that shows only the
  * file name.
  */
 using GalaSoft.MvvmLight;
@@ -164,26 +164,23 @@ namespace Torlanex.TestView.Model
             lock (lockobj)
             {
                 queue.Enqueue(model);
-            }
-            // The worker suspends itself when it finds the queue empty, so a push must resume it
-            // or the new model would not be processed.
-            if ((thread.ThreadState & System.Threading.ThreadState.Suspended) == System.Threading.ThreadState.Suspended)
-            {
-                thread.Resume();
+                // The worker waits on lockobj when it finds the queue empty, so a push must wake it
+                // or the new model would not be processed.
+                System.Threading.Monitor.Pulse(lockobj);
             }
         }
         private void Process()
         {
             while (true)
             {
-                // An empty queue parks this thread until Push calls Resume.
-                if (queue.Count <= 0)
-                {
-                    thread.Suspend();
-                }
                 LookupModel model = null;
                 lock (lockobj)
                 {
+                    // An empty queue parks this thread until Push pulses lockobj.
+                    while (queue.Count <= 0)
+                    {
+                        System.Threading.Monitor.Wait(lockobj);
+                    }
                     model = queue.Dequeue();
                 }
                 if (model != null)

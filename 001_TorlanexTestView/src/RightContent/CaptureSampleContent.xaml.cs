@@ -92,6 +92,14 @@ namespace Torlanex.TestView.RightContent
         /// a run only the first WriteNewGFCodeData call passes true to DataFileFormat.Write.
         /// </summary>
         private bool firstSample = true;
+        /// <summary>
+        /// The command type of the run, taken when StartCapture begins.
+        /// </summary>
+        private CommandType commandType;
+        /// <summary>
+        /// The background part of the last run, with its failure handling.
+        /// </summary>
+        private Task captureTask;
 
         /// <summary>
         /// The default image is shown until the first bitmap is saved, and RestartCommand reruns
@@ -134,21 +142,20 @@ namespace Torlanex.TestView.RightContent
         }
 
         /// <summary>
-        /// Read anew on every call, so the folder follows CurrentCommandType at the moment of use;
-        /// any command type other than the two capture types throws NotSupportedException, as
-        /// MaxCount and MessageString also do.
+        /// Follows the command type of the run (taken by StartCapture), also when the panel has
+        /// switched to another command since; any command type other than the two capture types
+        /// throws NotSupportedException, as MaxCount and MessageString also do.
         /// </summary>
         public string BasePath
         {
             get
             {
-                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureSample)
+                if (this.commandType == CommandType.CaptureSample)
                 {
                     return TestConfig.Instance.FarFrrSamplePath;
                 }
 
-                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType ==
-                    CommandType.CaptureTemplate)
+                if (this.commandType == CommandType.CaptureTemplate)
                 {
                     return TestConfig.Instance.FarFrrTemplatePath;
                 }
@@ -164,12 +171,12 @@ namespace Torlanex.TestView.RightContent
         {
             get
             {
-                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureSample)
+                if (this.commandType == CommandType.CaptureSample)
                 {
                     return FRRFARViewModel.ResourceViewModelInstance.MaxSampleNumber;
                 }
 
-                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
+                if (this.commandType == CommandType.CaptureTemplate)
                 {
                     return FRRFARViewModel.ResourceViewModelInstance.MaxTemplateNumber;
                 }
@@ -182,12 +189,12 @@ namespace Torlanex.TestView.RightContent
         {
             get
             {
-                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureSample)
+                if (this.commandType == CommandType.CaptureSample)
                 {
                     return @"sample";
                 }
 
-                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
+                if (this.commandType == CommandType.CaptureTemplate)
                 {
                     return @"template";
                 }
@@ -251,6 +258,15 @@ namespace Torlanex.TestView.RightContent
         /// </summary>
         private void StartCapture()
         {
+            // A run left a moment ago may still wait for its last capture to come back; a new run
+            // starts only after it has ended, so that two runs never share the unit.
+            if (this.captureTask != null && !this.captureTask.IsCompleted)
+            {
+                LogEntry.Instance.WriteScreenMessage(
+                    string.Format("Capture {0} is still ending, please restart it.", this.MessageString), LogLevel.LOG_WARN);
+                return;
+            }
+            this.commandType = FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType;
             CanRestart = false;
             this.CurrentImage = this.FindResource(@"defaultImage") as ImageSource;
 
@@ -375,7 +391,7 @@ namespace Torlanex.TestView.RightContent
             firstSample = true;
             // Capturing runs on a thread-pool task so the UI stays responsive; UI state is changed
             // only through the dispatcher.
-            Task.Factory.StartNew(() =>
+            this.captureTask = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -385,7 +401,7 @@ namespace Torlanex.TestView.RightContent
                     while (this.SampleCount < this.MaxCount)
                     {
                         CaptureSampleResult sample = null;
-                        if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
+                        if (this.commandType == CommandType.CaptureTemplate)
                         {
                             sample = Fingerprint.Instance.CaptureSample();
                         }
@@ -419,7 +435,7 @@ namespace Torlanex.TestView.RightContent
                             if ((int)sample.OperationStatus == unchecked((int)0x80098008))
                             {
                                 preBad = true;
-                                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
+                                if (this.commandType == CommandType.CaptureTemplate)
                                 {
                                     LogEntry.Instance.WriteScreenMessage(
                                         @"Bad capture, you should recapture image.",
@@ -439,13 +455,13 @@ namespace Torlanex.TestView.RightContent
                             listCapture.Add(new Tuple<int, bool>(SampleCount, preBad));
                             // Sample mode can save at once because SampleCapture has already ended
                             // the session and fetched the data.
-                            if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureSample)
+                            if (this.commandType == CommandType.CaptureSample)
                             {
                                 SaveSample(sample, preBad, SampleCount);
                             }
 
                             if (preBad != true &&
-                                FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
+                                this.commandType == CommandType.CaptureTemplate)
                             {
                                 LogEntry.Instance.WriteScreenMessage(
                                     string.Format("Frame Capture OK, Swipe Count: {0}.", SampleCount),
@@ -475,7 +491,7 @@ namespace Torlanex.TestView.RightContent
                 finally
                 {
                     // Ends the template session even if the loop throws.
-                    if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
+                    if (this.commandType == CommandType.CaptureTemplate)
                     {
                         Fingerprint.Instance.CaptureSampleEnd();
                     }
@@ -484,7 +500,7 @@ namespace Torlanex.TestView.RightContent
                 // Runs after the session has ended, fetching in capture order and saving each
                 // entry under its recorded number and bad flag. Captures taken before a cancel are
                 // still saved.
-                if (FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType == CommandType.CaptureTemplate)
+                if (this.commandType == CommandType.CaptureTemplate)
                 {
                     LogEntry.Instance.WriteScreenMessage(@"Start Fetch Capture Data From Driver.", LogLevel.LOG_INFO);
                     foreach (var sampleInfo in listCapture)
@@ -514,11 +530,23 @@ namespace Torlanex.TestView.RightContent
 
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Messenger.Default.Send(new FRRFARTestCompleteMessage { Type = (int)FRRFARViewModel.ResourceViewModelInstance.CurrentCommandType });
+                    Messenger.Default.Send(new FRRFARTestCompleteMessage { Type = (int)this.commandType });
                 }));
 
                 return;
-            });     
+            }).ContinueWith(task =>
+            {
+                // A capture or save that throws ends the run as well: it is logged, the unit leaves
+                // capture, and restart and the completion message follow as on the other exits.
+                LogEntry.Instance.WriteScreenMessage(
+                    string.Format("Capture {0} failed: {1}", this.MessageString, task.Exception.GetBaseException().Message), LogLevel.LOG_ERROR);
+                Fingerprint.Instance.DisableExportData();
+                Application.Current.Dispatcher.Invoke(() => { return this.CanRestart = true; });
+                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    Messenger.Default.Send(new FRRFARTestCompleteMessage { Type = (int)this.commandType });
+                }));
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>

@@ -156,6 +156,8 @@ namespace Torlanex.TestView.ViewModels
                     // found on the third attempt, roughly 60 seconds in.
                     System.Threading.Thread.Sleep(30 * 1000);
                 }
+                // Also when the dispatcher could already invoke and the loop never ran.
+                IsGetBasicComplete = true;
                 // Sent at the end of every ConnectUnit run, even when the loop body never ran.
                 Messenger.Default.Send(ClearReportMessage.Empty);
             });

@@ -300,8 +300,8 @@ namespace Torlanex.TestView.ViewModels
                 InitialDirectory = FRRFARViewModel.BackupDatabaseFolder
             };
             // Swap order: close the session, copy the live file to .bak, delete it, copy the
-            // chosen file into its place, then reopen. If reopening throws, the backup is copied
-            // back over the live path and the session reopened. The finally block deletes the
+            // chosen file into its place, then reopen. If the swap or reopening throws, the backup
+            // is copied back over the live path and the session reopened. The finally block deletes the
             // backup on both paths.
             if (dialog.ShowDialog() == true)
             {
@@ -315,13 +315,13 @@ namespace Torlanex.TestView.ViewModels
                 string bakDbPath = srcDbPath + ".bak";
                 File.Copy(srcDbPath, bakDbPath);
 
-                //先删除原始数据库文件，再copy新的数据库
-                File.Delete(srcDbPath);
-                // The chosen file is copied, not moved, so the user's .dat stays where it was.
-                File.Copy(dialog.FileName, srcDbPath);
-
                 try
                 {
+                    //先删除原始数据库文件，再copy新的数据库
+                    File.Delete(srcDbPath);
+                    // The chosen file is copied, not moved, so the user's .dat stays where it was.
+                    File.Copy(dialog.FileName, srcDbPath);
+
                     //打开winbio
                     Fingerprint.Instance.OpenSession(WinBioPoolType.System);
 
