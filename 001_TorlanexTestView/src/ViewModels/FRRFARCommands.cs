@@ -398,8 +398,14 @@ namespace Torlanex.TestView.ViewModels
         /// </summary>
         private void ClearTemplate()
         {
-            Fingerprint.Instance.ClearPrivatePool();
-            LogEntry.Instance.WriteScreenMessage("Template database cleared");
+            if (Fingerprint.Instance.ClearPrivatePool())
+            {
+                LogEntry.Instance.WriteScreenMessage("Template database cleared");
+            }
+            else
+            {
+                LogEntry.Instance.WriteScreenMessage("Template database could not be cleared", LogLevel.Error);
+            }
         }
 
         /// <summary>

@@ -140,12 +140,21 @@ namespace Torlanex.Warpper
         ///// <summary>
         ///// bio interface identity
         ///// </summary>
-        public WinBioIdentity CurrentUserIdentity => new WinBioIdentity()
+        public WinBioIdentity CurrentUserIdentity
         {
-            Type = WinBioIdentityType.Sid,
-            AccountSidSize = WindowsIdentity.GetCurrent().User.BinaryLength,
-            AccountSid = WindowsIdentity.GetCurrent().User
-        };
+            get
+            {
+                using (var current = WindowsIdentity.GetCurrent())
+                {
+                    return new WinBioIdentity()
+                    {
+                        Type = WinBioIdentityType.Sid,
+                        AccountSidSize = current.User.BinaryLength,
+                        AccountSid = current.User
+                    };
+                }
+            }
+        }
 
         /// <summary>
         /// Injected by other assembly code; TempalteCount throws NotImplementedException when it is
@@ -678,6 +687,7 @@ namespace Torlanex.Warpper
                     WriteLog("[Discard] failed. \n");
                     return false;
                 }
+                return false;
             }
 
             WriteLog("[Commit] begin\n");
@@ -865,11 +875,19 @@ namespace Torlanex.Warpper
 
             if (IsFRRAFRTest)
             {
-                // The receive limit is raised to 81920 only for this fetch and then set to 1024,
-                // not to its previous value; if the func throws, it stays at 81920.
+                // The receive limit is raised to 81920 only for this fetch and then set back to
+                // its previous value, also if the func throws.
+                var previousReciveSize = MaxReciveSize;
                 MaxReciveSize = 81920;
-                var buffer = FetchSampleDataFunc(2);
-                MaxReciveSize = 1024;
+                byte[] buffer;
+                try
+                {
+                    buffer = FetchSampleDataFunc(2);
+                }
+                finally
+                {
+                    MaxReciveSize = previousReciveSize;
+                }
 
                 // An empty or missing reply is reported as WINBIO_E_NO_CAPTURE_DATA with no other
                 // fields set.
@@ -1356,9 +1374,10 @@ namespace Torlanex.Warpper
         /// <summary>
         /// Closes the session, deletes the private database file for DatabaseId, and then
         /// re-initializes. If the first delete fails, the biometric service is stopped so the file
-        /// can be released, the delete is retried, and the service is always restarted.
+        /// can be released, the delete is retried, and the service is always restarted. Returns
+        /// false when the file could not be deleted.
         /// </summary>
-        public void ClearPrivatePool()
+        public bool ClearPrivatePool()
         {
             Close();
 
@@ -1368,18 +1387,21 @@ namespace Torlanex.Warpper
             try
             {
                 File.Delete(path);
+                return true;
             }
             catch
             {
-                // Any failure in this second attempt is swallowed; only the restart in the finally
-                // block is sure to run.
+                // A failure in this second attempt is reported by the result; the restart in the
+                // finally block runs either way.
                 try
                 {
                     PrivatePoolConfiguration.StopService("WbioSrvc");
                     File.Delete(path);
+                    return true;
                 }
                 catch
                 {
+                    return false;
                 }
                 finally
                 {

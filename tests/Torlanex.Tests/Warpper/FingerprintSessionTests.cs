@@ -65,7 +65,7 @@ namespace Torlanex.Tests.Warpper
                 var database = string.Format(WinBioConfiguration.PrivateWinBioDatabasePath, fingerprint.DatabaseId);
                 File.WriteAllText(database, Guid.NewGuid() + " 2 alice\n");
 
-                fingerprint.ClearPrivatePool();
+                Assert.True(fingerprint.ClearPrivatePool());
 
                 Assert.Equal("", File.ReadAllText(database));
                 Assert.True(fingerprint.Session.IsValid);
