@@ -685,8 +685,9 @@ namespace Torlanex.Warpper
                 if (hr != WinBioErrorCode.Ok)
                 {
                     WriteLog("[Discard] failed. \n");
-                    return false;
                 }
+                // As in Enrollment, a discarded enrollment returns false whether or not the discard
+                // itself succeeded.
                 return false;
             }
 
