@@ -207,13 +207,13 @@ namespace Torlanex.TestCore.Activitys
         public bool DisConnect(Guid guid,out string errormsg)
         {
             errormsg = string.Empty;
-            if (!ClientMap.ContainsKey(guid))
-            {
-                return false;
-            }
-
             lock (lockobj)
             {
+                if (!ClientMap.ContainsKey(guid))
+                {
+                    return false;
+                }
+
                 ClientMap.Remove(guid);
                 if (TaskMap.ContainsKey(guid))
                 {
@@ -240,14 +240,14 @@ namespace Torlanex.TestCore.Activitys
                 return QueryTaskType.CompleteOrNotStart;
             }
 
-            if (!ClientMap.ContainsKey(guid))
-            {
-                errormsg = "you should connect first!";
-                return QueryTaskType.Error;
-            }
-
             lock (lockobj)
             {
+                if (!ClientMap.ContainsKey(guid))
+                {
+                    errormsg = "you should connect first!";
+                    return QueryTaskType.Error;
+                }
+
                 if (!TaskMap.ContainsKey(guid))
                 {
                     errormsg = "task not ready!";
@@ -309,10 +309,13 @@ namespace Torlanex.TestCore.Activitys
         public bool PushTaskResult(Guid guid, FRRFARTaskResult result, out string errormsg)
         {
             errormsg = string.Empty;
-            if (result!=null&&guid!=Guid.Empty && ClientMap.ContainsKey(guid))
+            lock (lockobj)
             {
-                HandleTaskResultAction.BeginInvoke(result, null, null);
-                return true;
+                if (result!=null&&guid!=Guid.Empty && ClientMap.ContainsKey(guid))
+                {
+                    HandleTaskResultAction.BeginInvoke(result, null, null);
+                    return true;
+                }
             }
 
             errormsg ="argument is invalid";
