@@ -8,10 +8,7 @@ namespace WinBioNET.Enums
     {
         Ok = 0,
         S_OK = 0,
-        WINBIO_OK = 0,
-        WINBIO_E_SUCCESS = 0,
         Success = 0,
-        WINBIO_E_DEFAULT = 0,
         MoreData = 0x00090001,
         WINBIO_E_BAD_CAPTURE = unchecked((int)0x80098008),
         WINBIO_E_FP_OP_WAIT_SENSOR = unchecked((int)0x80098100),
@@ -41,7 +38,6 @@ namespace WinBioNET.Enums
         System = 1,
         Private = 2,
         WINBIO_POOL_SYSTEM = System,
-        WINBIO_POOL_BPOOL = System,
     }
 
     /// <summary>

@@ -217,7 +217,7 @@ namespace Torlanex.TestView.RightContent
         private CaptureSampleResult SampleCapture()
         {
             var errorCode = Fingerprint.Instance.CaptureSampleBegine();
-            if (errorCode != WinBioErrorCode.WINBIO_E_SUCCESS)
+            if (errorCode != WinBioErrorCode.Ok)
             {
                 LogEntry.Instance.WriteScreenMessage(
                    string.Format("Start capture {0} failed, ErrorCode: {1}", this.MessageString, errorCode.ToString()),
@@ -233,7 +233,7 @@ namespace Torlanex.TestView.RightContent
                     return null;
                 }
 
-                if (sample.OperationStatus != WinBioErrorCode.WINBIO_E_SUCCESS &&
+                if (sample.OperationStatus != WinBioErrorCode.Ok &&
                     (int)sample.OperationStatus != unchecked((int)0x80098008))
                 {
                     return null;
@@ -363,7 +363,7 @@ namespace Torlanex.TestView.RightContent
                 // Start Begin method control driver to start capture.
                 var errorCode = Fingerprint.Instance.CaptureSampleBegine();
 
-                if (errorCode != WinBioErrorCode.WINBIO_E_SUCCESS)
+                if (errorCode != WinBioErrorCode.Ok)
                 {
                     LogEntry.Instance.WriteScreenMessage(
                         string.Format("Start capture {0} failed, ErrorCode: {1}", this.MessageString, errorCode.ToString()),
@@ -427,7 +427,7 @@ namespace Torlanex.TestView.RightContent
                             break;
                         }
 
-                        if (sample.OperationStatus == WinBioErrorCode.WINBIO_E_SUCCESS ||
+                        if (sample.OperationStatus == WinBioErrorCode.Ok ||
                             (int)sample.OperationStatus == unchecked((int)0x80098008))
                         {
                             // 0x80098008 is treated as a bad capture: it is saved with the bad
@@ -478,7 +478,7 @@ namespace Torlanex.TestView.RightContent
                         // Any status other than success, 0x80098008 or 0x80098026 ends the loop.
                         // 0x80098026 logs a warning and retries. It only reaches here in template
                         // mode, because SampleCapture returns null for it.
-                        if (sample.OperationStatus != WinBioErrorCode.WINBIO_E_SUCCESS &&
+                        if (sample.OperationStatus != WinBioErrorCode.Ok &&
                             (int)sample.OperationStatus != unchecked((int)0x80098008) &&
                             (int)sample.OperationStatus != unchecked((int)0x80098026) )
                         {

@@ -34,7 +34,7 @@ namespace Torlanex.TestCore.Activitys
                 System.Threading.Tasks.Task<CaptureSampleResult> TaskCaptureSamole = System.Threading.Tasks.Task.Factory.StartNew<CaptureSampleResult>(() =>
                 {
                     WinBioErrorCode errorCode = Singleton<Fingerprint>.Instance.CaptureSampleBegine();
-                    if (errorCode != WinBioErrorCode.WINBIO_OK)
+                    if (errorCode != WinBioErrorCode.Ok)
                     {
                         return null;
                     }
@@ -52,7 +52,7 @@ namespace Torlanex.TestCore.Activitys
                 {
                     activity.IsTimeout = false;
                     CaptureSampleResult sample = TaskCaptureSamole.Result;
-                    if (sample == null || (sample.OperationStatus != WinBioErrorCode.WINBIO_OK && sample.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE))
+                    if (sample == null || (sample.OperationStatus != WinBioErrorCode.Ok && sample.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE))
                     {
                         return false;
                     }

@@ -76,14 +76,14 @@ namespace Torlanex.TestCore.Activitys
                 {
                     base.Start();
                     var data = ReceiveParameters as FrrFarMessageReceiveData;
-                    if (data != null && data.OperationStatus == WinBioErrorCode.WINBIO_E_DEFAULT)
+                    if (data != null && data.OperationStatus == WinBioErrorCode.Ok)
                     {
                         if (data.ErrorCode == FarFrrErrorCode.LoadSampFail)
                         {
                             Thread.Sleep(1000);
                         }
                         if (data.ErrorCode == FarFrrErrorCode.FileEmpty
-                            || data.ErrorCode == WinBioErrorCode.WINBIO_E_DEFAULT
+                            || data.ErrorCode == WinBioErrorCode.Ok
                             || data.ErrorCode == FarFrrErrorCode.FrrPass
                             || data.ErrorCode == FarFrrErrorCode.FrrFail)
                             GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(new FrrFarReceiveMessage()

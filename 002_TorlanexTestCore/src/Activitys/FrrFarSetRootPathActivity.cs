@@ -39,7 +39,7 @@ namespace Torlanex.TestCore.Activitys
 
         protected override bool AssertCore(ReceiveData receiveParameters)
         {
-            return receiveParameters != null && receiveParameters.OperationStatus == WinBioErrorCode.WINBIO_E_DEFAULT;
+            return receiveParameters != null && receiveParameters.OperationStatus == WinBioErrorCode.Ok;
         }
 
         protected override ReceiveData DecodingParameters(byte[] buffer)

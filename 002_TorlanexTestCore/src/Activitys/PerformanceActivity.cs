@@ -75,7 +75,7 @@ namespace Torlanex.TestCore.Activitys
                     popupMessageView?.StartTimer();
                     var task = Task.Factory.StartNew<CaptureSampleResult>(() =>
                     {
-                        if (Singleton<Fingerprint>.Instance.CaptureSampleBegine() != WinBioNET.Enums.WinBioErrorCode.WINBIO_OK)
+                        if (Singleton<Fingerprint>.Instance.CaptureSampleBegine() != WinBioNET.Enums.WinBioErrorCode.Ok)
                             return null;
                         try
                         {
@@ -91,7 +91,7 @@ namespace Torlanex.TestCore.Activitys
                     {
                         IsTimeout = false;
                         var rs = task.Result;
-                        if (rs == null || (rs.OperationStatus != WinBioNET.Enums.WinBioErrorCode.WINBIO_OK && rs.OperationStatus != WinBioNET.Enums.WinBioErrorCode.WINBIO_E_FP_OP_WAIT_SENSOR))
+                        if (rs == null || (rs.OperationStatus != WinBioNET.Enums.WinBioErrorCode.Ok && rs.OperationStatus != WinBioNET.Enums.WinBioErrorCode.WINBIO_E_FP_OP_WAIT_SENSOR))
                             return false;
                     }
                     else
@@ -121,7 +121,7 @@ namespace Torlanex.TestCore.Activitys
             }
             finally
             {
-                Singleton<Fingerprint>.Instance.OpenSession(WinBioNET.Enums.WinBioPoolType.WINBIO_POOL_BPOOL);
+                Singleton<Fingerprint>.Instance.OpenSession(WinBioNET.Enums.WinBioPoolType.System);
             }
         }
         public override bool Start()
@@ -199,7 +199,7 @@ namespace Torlanex.TestCore.Activitys
             public override ControlType ControlType => ControlType.Performance;
             public override WinBioNET.Enums.WinBioComponent Target => WinBioNET.Enums.WinBioComponent.WINBIO_COMPONENT_SENSOR;
             protected override bool AssertCore(ReceiveData receiveParameters)
-                => receiveParameters.OperationStatus == WinBioNET.Enums.WinBioErrorCode.WINBIO_OK;
+                => receiveParameters.OperationStatus == WinBioNET.Enums.WinBioErrorCode.Ok;
 
             protected override ReceiveData DecodingParameters(byte[] buffer)
                 => ExchangeBase.FromBytes<MPTestPerformanceReceiveData>(buffer);

@@ -8,7 +8,7 @@ namespace Torlanex.TestCore.Activitys
         protected override SendData SendParameters => sendData;
         protected override bool AssertCore(ReceiveData receiveParameters)
         {
-            return receiveParameters.OperationStatus == WinBioNET.Enums.WinBioErrorCode.WINBIO_OK;
+            return receiveParameters.OperationStatus == WinBioNET.Enums.WinBioErrorCode.Ok;
         }
         protected override ReceiveData DecodingParameters(byte[] buffer)
         => ExchangeBase.FromBytes<UnitTestReceiveData>(buffer);

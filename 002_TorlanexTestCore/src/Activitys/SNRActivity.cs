@@ -140,7 +140,7 @@ namespace Torlanex.TestCore.Activitys
                         this.IsTimeout = false;
                         var captureResult = captureTask.Result;
                         if (captureResult == null ||
-                            (captureResult.OperationStatus != WinBioErrorCode.WINBIO_E_SUCCESS &&
+                            (captureResult.OperationStatus != WinBioErrorCode.Ok &&
                              captureResult.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE))
                         {
                             return false;
@@ -185,7 +185,7 @@ namespace Torlanex.TestCore.Activitys
         {
             this.ReceiveParameters = receiveParameters;
             var r = (receiveParameters != null &&
-                    receiveParameters.OperationStatus == WinBioErrorCode.WINBIO_E_SUCCESS);
+                    receiveParameters.OperationStatus == WinBioErrorCode.Ok);
 
             var recvData = receiveParameters as MPTestSNRReceiveData;
 
@@ -262,7 +262,7 @@ namespace Torlanex.TestCore.Activitys
 
             protected override bool AssertCore(ReceiveData receiveParameters)
             {
-                return receiveParameters.OperationStatus == WinBioErrorCode.WINBIO_E_SUCCESS;
+                return receiveParameters.OperationStatus == WinBioErrorCode.Ok;
             }
 
             protected override ReceiveData DecodingParameters(byte[] buffer)

@@ -34,7 +34,7 @@ namespace Torlanex.TestCore.Activitys
                 return false;
             }
 
-            return receiveParameters.OperationStatus == WinBioErrorCode.WINBIO_E_SUCCESS;
+            return receiveParameters.OperationStatus == WinBioErrorCode.Ok;
         }
 
         protected override ReceiveData DecodingParameters(byte[] buffer)

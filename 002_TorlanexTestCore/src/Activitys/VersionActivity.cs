@@ -42,7 +42,7 @@ namespace Torlanex.TestCore.Activitys
             if (receiveParameters != null)
                 Singleton<LogEntry>.Instance.WriteDebugLog($"{ Name } Version: { ((VersionReceiveData)receiveParameters).Version }");
             return receiveParameters != null
-                && receiveParameters.OperationStatus == WinBioNET.Enums.WinBioErrorCode.WINBIO_OK
+                && receiveParameters.OperationStatus == WinBioNET.Enums.WinBioErrorCode.Ok
                 && string.IsNullOrEmpty(((VersionReceiveData)receiveParameters).Version?.Trim('\0')) == false;
         }
         public override bool Start()

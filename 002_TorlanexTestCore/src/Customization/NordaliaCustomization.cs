@@ -244,7 +244,7 @@ namespace Torlanex.TestCore.Customization
                             this.FinishCaptureSampleEx();
 
                             CaptureSampleResult sample = TaskCaptureSamole.Result;
-                            if (sample == null || (sample.OperationStatus != WinBioErrorCode.WINBIO_OK && sample.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE))
+                            if (sample == null || (sample.OperationStatus != WinBioErrorCode.Ok && sample.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE))
                             {
                                 if (sample != null)
                                 {
@@ -373,7 +373,7 @@ namespace Torlanex.TestCore.Customization
                 result.OperationStatus = ReceiveParameters.OperationStatus;
 
                 //CaptureSample Failed; a bad capture is judged by the caller
-                if (result.OperationStatus != WinBioErrorCode.WINBIO_OK && result.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
+                if (result.OperationStatus != WinBioErrorCode.Ok && result.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
                 {
                     result = null;
                 }
@@ -438,7 +438,7 @@ namespace Torlanex.TestCore.Customization
 
                 protected override bool AssertCore(ReceiveData receiveParameters)
                 {
-                    return receiveParameters.OperationStatus == WinBioErrorCode.WINBIO_OK;
+                    return receiveParameters.OperationStatus == WinBioErrorCode.Ok;
                 }
 
                 protected override ReceiveData DecodingParameters(byte[] buffer)
@@ -630,7 +630,7 @@ namespace Torlanex.TestCore.Customization
             protected override bool AssertCore(ReceiveData receiveParameters)
             {
                 return (receiveParameters != null) &&
-                        ((FrrFarReceiveData)receiveParameters).OperationStatus == WinBioErrorCode.WINBIO_OK;
+                        ((FrrFarReceiveData)receiveParameters).OperationStatus == WinBioErrorCode.Ok;
             }
 
             protected override ReceiveData DecodingParameters(byte[] buffer)
