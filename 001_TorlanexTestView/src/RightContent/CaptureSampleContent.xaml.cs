@@ -234,7 +234,7 @@ namespace Torlanex.TestView.RightContent
                 }
 
                 if (sample.OperationStatus != WinBioErrorCode.Ok &&
-                    (int)sample.OperationStatus != unchecked((int)0x80098008))
+                    sample.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
                 {
                     return null;
                 }
@@ -428,11 +428,11 @@ namespace Torlanex.TestView.RightContent
                         }
 
                         if (sample.OperationStatus == WinBioErrorCode.Ok ||
-                            (int)sample.OperationStatus == unchecked((int)0x80098008))
+                            sample.OperationStatus == WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
                         {
                             // 0x80098008 is treated as a bad capture: it is saved with the bad
                             // suffix but doesn't advance SampleCount.
-                            if ((int)sample.OperationStatus == unchecked((int)0x80098008))
+                            if (sample.OperationStatus == WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
                             {
                                 preBad = true;
                                 if (this.commandType == CommandType.CaptureTemplate)
@@ -479,7 +479,7 @@ namespace Torlanex.TestView.RightContent
                         // 0x80098026 logs a warning and retries. It only reaches here in template
                         // mode, because SampleCapture returns null for it.
                         if (sample.OperationStatus != WinBioErrorCode.Ok &&
-                            (int)sample.OperationStatus != unchecked((int)0x80098008) &&
+                            sample.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE &&
                             (int)sample.OperationStatus != unchecked((int)0x80098026) )
                         {
                             break;

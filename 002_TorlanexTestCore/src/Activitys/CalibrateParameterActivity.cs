@@ -264,7 +264,7 @@ namespace Torlanex.TestCore.Activitys
                         var captureSampleResult = task.Result;
                         if (captureSampleResult == null || 
                             (captureSampleResult.OperationStatus != WinBioErrorCode.S_OK 
-                            && (int)captureSampleResult.OperationStatus != unchecked((int)0x80098008)))
+                            && captureSampleResult.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE))
                         {
                             return false;
                         }

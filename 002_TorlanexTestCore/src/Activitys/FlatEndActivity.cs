@@ -104,7 +104,7 @@ namespace Torlanex.TestCore.Activitys
 
                     var task = Task.Factory.StartNew(() =>
                     {
-                        if (Singleton<Fingerprint>.Instance.CaptureSampleBegine() != 0)
+                        if (Singleton<Fingerprint>.Instance.CaptureSampleBegine() != WinBioErrorCode.Ok)
                             return default(CaptureSampleResult);
                         try
                         {
@@ -121,7 +121,7 @@ namespace Torlanex.TestCore.Activitys
                     {
                         IsTimeout = false;
                         var result = task.Result;
-                        if (result == null || result.OperationStatus != 0 && (int)result.OperationStatus != unchecked((int)0x80098008))
+                        if (result == null || result.OperationStatus != WinBioErrorCode.Ok && result.OperationStatus != WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
                             return false;
                     }
                     else

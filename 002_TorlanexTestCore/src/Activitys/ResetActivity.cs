@@ -55,7 +55,7 @@ namespace Torlanex.TestCore.Activitys
             {
                 IsTimeout = true;
             }
-            if ((int?)ReceiveParameters?.OperationStatus == 0x11111111)
+            if (ReceiveParameters?.OperationStatus == WinBioErrorCode.CaptureError)
             {
                 IsTimeout = true;
             }

@@ -531,7 +531,7 @@ namespace Torlanex.Warpper
 
             // These locals shadow the class constants of the same name; WINBIO_I_MORE_DATA is a
             // success-class code, so it is tested before the hr != Ok check below.
-            const int WINBIO_I_MORE_DATA = unchecked((int)0x90001);
+            const int WINBIO_I_MORE_DATA = 0x90001;
             const int WINBIO_E_BAD_CAPTURE = unchecked((int)0x80098008);
 
             WinBioErrorCode hr = WinBioErrorCode.Ok;
@@ -720,7 +720,7 @@ namespace Torlanex.Warpper
         /// </summary>
         void EnrollCaptureCallback(IntPtr enrollCallbackContext, WinBioErrorCode operationStatus, WinBioRejectDetail rejectDetail)
         {
-            const int WINBIO_I_MORE_DATA = unchecked((int)0x90001);
+            const int WINBIO_I_MORE_DATA = 0x90001;
             const int WINBIO_E_BAD_CAPTURE = unchecked((int)0x80098008);
 
             if ((int)operationStatus == WINBIO_I_MORE_DATA)
@@ -1155,7 +1155,7 @@ namespace Torlanex.Warpper
             // Returns true only when WinBio.Verify returns normally and reports the current unit;
             // failures arrive as WinBioException and only decide which message is logged, so every
             // failure returns false.
-            quality = 0;
+            quality = WinBioRejectDetail.None;
             try
             {
                 WriteLog("[Verify] Enter ");
@@ -1249,7 +1249,7 @@ namespace Torlanex.Warpper
             // Synchronous identification: it returns the matched identity only when Identify
             // succeeds on the current unit, and null for every other result, the reason being
             // logged.
-            quality = 0;
+            quality = WinBioRejectDetail.None;
             WriteLog("[Identify] Enter ");
             int unitId;
             WinBioBiometricSubType chosenSubFactor;
