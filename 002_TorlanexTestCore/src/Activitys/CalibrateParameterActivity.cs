@@ -220,11 +220,11 @@ namespace Torlanex.TestCore.Activitys
         {
             try
             {
-                if (!combineActivitys[0].Start())
+                if (!combineActivitys[(int)CalibrateParameterActionType.Base].Start())
                 {
                     return false;
                 }
-                if (!combineActivitys[4].Start())
+                if (!combineActivitys[(int)CalibrateParameterActionType.FdtDown].Start())
                 {
                     return false;
                 }
@@ -275,7 +275,7 @@ namespace Torlanex.TestCore.Activitys
                         return false;
                     }
 
-                    if (!combineActivitys[1].Start())
+                    if (!combineActivitys[(int)CalibrateParameterActionType.Image].Start())
                     {
                         return false;
                     }
@@ -290,12 +290,12 @@ namespace Torlanex.TestCore.Activitys
                     mView.StopTimer();
                     mView.Close();
                 }
-                combineActivitys[2].Start();
-                return AssertCore(combineActivitys[2].ReceiveParameters);
+                combineActivitys[(int)CalibrateParameterActionType.Result].Start();
+                return AssertCore(combineActivitys[(int)CalibrateParameterActionType.Result].ReceiveParameters);
             }
             finally
             {
-                combineActivitys[3].Start();
+                combineActivitys[(int)CalibrateParameterActionType.Cleanup].Start();
                 Singleton<Fingerprint>.Instance.OpenSession(WinBioPoolType.System);
             }
         }
@@ -395,11 +395,11 @@ namespace Torlanex.TestCore.Activitys
         private void InitCombineActivitys()
         {
             combineActivitys = new Activity[Enum.GetValues(typeof(CalibrateParameterActionType)).Length];
-            combineActivitys[0] = new BaseDataActivity();
-            combineActivitys[1] = new ImageDataActivity();
-            combineActivitys[2] = new ResultActivity();
-            combineActivitys[3] = new CleanActivity();
-            combineActivitys[4] = new FDTDownActivity();
+            combineActivitys[(int)CalibrateParameterActionType.Base] = new BaseDataActivity();
+            combineActivitys[(int)CalibrateParameterActionType.Image] = new ImageDataActivity();
+            combineActivitys[(int)CalibrateParameterActionType.Result] = new ResultActivity();
+            combineActivitys[(int)CalibrateParameterActionType.Cleanup] = new CleanActivity();
+            combineActivitys[(int)CalibrateParameterActionType.FdtDown] = new FDTDownActivity();
         }
     }
 }

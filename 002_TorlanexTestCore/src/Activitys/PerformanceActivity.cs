@@ -56,7 +56,7 @@ namespace Torlanex.TestCore.Activitys
         {
             try
             {
-                if (!combineActivitys[0].Start())
+                if (!combineActivitys[(int)PerformanceTestStep.Start].Start())
                     return false;
                 Singleton<LogEntry>.Instance.WriteScreenMessage("  Please Touch Sensor...", LogLevel.Inforamtion);
                 string cnt = $", Try Count: {CurrentRetryCount + 1}";
@@ -110,11 +110,11 @@ namespace Torlanex.TestCore.Activitys
                     popupMessageView?.StopTimer();
                     popupMessageView?.Close();
                 }
-                combineActivitys[1].Start();
-                if (!combineActivitys[2].Start())
+                combineActivitys[(int)PerformanceTestStep.Identify].Start();
+                if (!combineActivitys[(int)PerformanceTestStep.Result].Start())
                     return false;
-                var start = combineActivitys[1].ReceiveParameters as MPTestPerformanceReceiveData;
-                var result = combineActivitys[2].ReceiveParameters as MPTestPerformanceReceiveData;
+                var start = combineActivitys[(int)PerformanceTestStep.Identify].ReceiveParameters as MPTestPerformanceReceiveData;
+                var result = combineActivitys[(int)PerformanceTestStep.Result].ReceiveParameters as MPTestPerformanceReceiveData;
                 result.CaptureTime_Seconds = start.CaptureTime_Seconds;
                 result.CaptureTime_MicroSeconds = start.CaptureTime_MicroSeconds;
                 return AssertCore(result);

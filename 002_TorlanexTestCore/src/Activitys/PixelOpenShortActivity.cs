@@ -50,19 +50,19 @@ namespace Torlanex.TestCore.Activitys
         {
             if (null == OTPData || null == OTPData.OTP) return false;
 
-            combineActivitys[0].Target = WinBioComponent.Engine;
-            if (!combineActivitys[0].Start()) return false;
+            combineActivitys[(int)PixelOpenShortTestStep.BeforeDACChange].Target = WinBioComponent.Engine;
+            if (!combineActivitys[(int)PixelOpenShortTestStep.BeforeDACChange].Start()) return false;
 
-            combineActivitys[0].Target = WinBioComponent.Sensor;
-            combineActivitys[0].Start();
+            combineActivitys[(int)PixelOpenShortTestStep.BeforeDACChange].Target = WinBioComponent.Sensor;
+            combineActivitys[(int)PixelOpenShortTestStep.BeforeDACChange].Start();
 
-            if (!combineActivitys[1].Start()) return false;
-            if (!combineActivitys[2].Start())
+            if (!combineActivitys[(int)PixelOpenShortTestStep.UpdateDAC].Start()) return false;
+            if (!combineActivitys[(int)PixelOpenShortTestStep.AfterDACChange].Start())
             {
-                combineActivitys[3].Start();
+                combineActivitys[(int)PixelOpenShortTestStep.BackToOriginal].Start();
                 return false;
             }
-            if (!combineActivitys[3].Start()) return false;
+            if (!combineActivitys[(int)PixelOpenShortTestStep.BackToOriginal].Start()) return false;
 
             //for some chip
             if (Singleton<Fingerprint>.Instance.SensorType == SensorType.Sensor_Sharp98S)
@@ -81,11 +81,11 @@ namespace Torlanex.TestCore.Activitys
             }
                 
 
-            if (!combineActivitys[4].Start()) return false;
+            if (!combineActivitys[(int)PixelOpenShortTestStep.Result].Start()) return false;
 
-            ReceiveParameters = combineActivitys[4].ReceiveParameters;
+            ReceiveParameters = combineActivitys[(int)PixelOpenShortTestStep.Result].ReceiveParameters;
 
-            return AssertCore(combineActivitys[4].ReceiveParameters);
+            return AssertCore(combineActivitys[(int)PixelOpenShortTestStep.Result].ReceiveParameters);
         }
 
         public override bool Start()
@@ -94,7 +94,7 @@ namespace Torlanex.TestCore.Activitys
 
             bool re = base.Start();
 
-            combineActivitys[5].Start();
+            combineActivitys[(int)PixelOpenShortTestStep.Clean].Start();
 
             if (!re) Singleton<Dispatcher>.Instance.ErrorFlag |= ErrorFlag.OpenShort;
             if (null != ReceiveParameters && ReceiveParameters.OperationStatus == WinBioErrorCode.Ok)
@@ -115,12 +115,12 @@ namespace Torlanex.TestCore.Activitys
         {
             combineActivitys = new PixelOpenShortStepFlowBaseActivity[Enum.GetValues(typeof(PixelOpenShortTestStep)).Length];
 
-            combineActivitys[2] = new AfterDACChangeActivity();
-            combineActivitys[3] = new BackToOriginalActivity();
-            combineActivitys[0] = new BeforeDACChangeActivity();
-            combineActivitys[4] = new ResultActivity();
-            combineActivitys[1] = new UpdateDACActivity();
-            combineActivitys[5] = new CleanActivity();
+            combineActivitys[(int)PixelOpenShortTestStep.AfterDACChange] = new AfterDACChangeActivity();
+            combineActivitys[(int)PixelOpenShortTestStep.BackToOriginal] = new BackToOriginalActivity();
+            combineActivitys[(int)PixelOpenShortTestStep.BeforeDACChange] = new BeforeDACChangeActivity();
+            combineActivitys[(int)PixelOpenShortTestStep.Result] = new ResultActivity();
+            combineActivitys[(int)PixelOpenShortTestStep.UpdateDAC] = new UpdateDACActivity();
+            combineActivitys[(int)PixelOpenShortTestStep.Clean] = new CleanActivity();
         }
 
         protected override bool AssertCore(ReceiveData receiveParameters)
