@@ -143,7 +143,7 @@ namespace Torlanex.TestView.ViewModels
                 // A value outside 8 to 50 is dropped and the old value kept. The change is still
                 // raised so that a bound input reverts to the kept value; for example, setting 60
                 // leaves the default 8.
-                if (value >= 8 && value <= 50)
+                if (value >= TestConfig.MinTemplateSampleCount && value <= 50)
                 {
                     maxTmpNum = value;
                 }
@@ -159,7 +159,7 @@ namespace Torlanex.TestView.ViewModels
             {
                 // Same rule with the range 15 to 90: a value of 100 is ignored and the default 30
                 // stays.
-                if (value >= 15 && value <= 90)
+                if (value >= TestConfig.MinCaptureSampleCount && value <= 90)
                 {
                     maxSmpNum = value;
                 }
@@ -234,7 +234,7 @@ namespace Torlanex.TestView.ViewModels
             }
         }
 
-        private int exportFileFormat = 1;
+        private int exportFileFormat = (int)ExportFormat.NewFormat;
         public int ExportFileFormat
         {
             get => exportFileFormat;

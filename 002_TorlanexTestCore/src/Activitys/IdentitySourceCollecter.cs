@@ -76,7 +76,7 @@ namespace Torlanex.TestCore.Activitys
                 if (!sInfo.IsValid)
                 {
                     Singleton<LogEntry>.Instance.WriteScreenMessage(string.Format(
-                        "Sample {0} contains image count less than {1}", sInfo.FingerName, 15),
+                        "Sample {0} contains image count less than {1}", sInfo.FingerName, TestConfig.MinCaptureSampleCount),
                         LogLevel.Warning);
                     continue;
                 }
@@ -91,7 +91,7 @@ namespace Torlanex.TestCore.Activitys
                     if (!tInfo.IsValid)
                     {
                         Singleton<LogEntry>.Instance.WriteScreenMessage(string.Format(
-                            "Template {0} contains image count less than {1}", tInfo.FingerName, 8),
+                            "Template {0} contains image count less than {1}", tInfo.FingerName, TestConfig.MinTemplateSampleCount),
                             LogLevel.Warning);
                         continue;
                     }
@@ -141,7 +141,7 @@ namespace Torlanex.TestCore.Activitys
                 if (!tInfo.IsValid)
                 {
                     Singleton<LogEntry>.Instance.WriteScreenMessage(string.Format(
-                            "Template {0} contains image count less than {1}", tInfo.FingerName, 8),
+                            "Template {0} contains image count less than {1}", tInfo.FingerName, TestConfig.MinTemplateSampleCount),
                             LogLevel.Warning);
                     continue;
                 }
@@ -155,7 +155,7 @@ namespace Torlanex.TestCore.Activitys
                     if (!sInfo.IsValid)
                     {
                         Singleton<LogEntry>.Instance.WriteScreenMessage(string.Format(
-                            "Sample {0} contains image count less than {1}", sInfo.FingerName, 15),
+                            "Sample {0} contains image count less than {1}", sInfo.FingerName, TestConfig.MinCaptureSampleCount),
                             LogLevel.Warning);
                         continue;
                     }

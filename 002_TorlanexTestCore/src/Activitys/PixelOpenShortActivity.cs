@@ -165,7 +165,7 @@ namespace Torlanex.TestCore.Activitys
                 {
                     ControlType = ControlType.PixelOpenShort,
                     Tcode_Reg = 0x5C,
-                    DAC_Reg = 0x220,
+                    DAC_Reg = MILAN_DAC_CTL,
                     AvgDiffUpLimit = 2100,
                     AvgDiffLowLimit = 1100,
                     Thre = 320,

@@ -102,7 +102,7 @@ namespace Torlanex.TestCore.Activitys
         {
             get
             {
-                return Files != null && Files.Length >= 8;
+                return Files != null && Files.Length >= TestConfig.MinTemplateSampleCount;
             }
         }
 
@@ -154,7 +154,7 @@ namespace Torlanex.TestCore.Activitys
         {
             get
             {
-                return Files != null && Files.Length >= 15;
+                return Files != null && Files.Length >= TestConfig.MinCaptureSampleCount;
             }
         }
 
