@@ -731,10 +731,10 @@ namespace Torlanex.TestView.RightContent
         {
             var dataFileForamt = new DataFileFormat()
             {
-                Coverage = (UInt16)sample.Coverage,
-                Height = (UInt16)sample.Height,
-                Width = (UInt16)sample.Width,
-                Quality = (UInt16)sample.Quality,
+                Coverage = sample.Coverage,
+                Height = sample.Height,
+                Width = sample.Width,
+                Quality = sample.Quality,
                 SensorType = (UInt16)Fingerprint.Instance.SensorType,
                 DataBlocks =
                 {

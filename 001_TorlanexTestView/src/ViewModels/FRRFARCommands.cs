@@ -306,7 +306,7 @@ namespace Torlanex.TestView.ViewModels
             if (dialog.ShowDialog() == true)
             {
                 //关闭winbio
-                Fingerprint.Instance.Close(); ;
+                Fingerprint.Instance.Close();
 
                 //获取数据库路径，并且备份为bak
                 string srcDbPath = string.Format(WinBioConfiguration.PrivateWinBioDatabasePath, Fingerprint.Instance.DatabaseId);

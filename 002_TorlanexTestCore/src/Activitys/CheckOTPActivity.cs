@@ -66,7 +66,7 @@ namespace Torlanex.TestCore.Activitys
                 var data = ExchangeBase.FromBytes<MPTestCheckOTPReceiveDataForNewCode>(buffer);
                 if (data.OtpSize > 64)
                 {
-                    throw new NotSupportedException(string.Format($"{data.OtpSize} otp size is invalid!"));
+                    throw new NotSupportedException($"{data.OtpSize} otp size is invalid!");
                 }
                 MPTestCheckOTPReceiveData result = new MPTestCheckOTPReceiveData { ControlType = data.ControlType, OperationStatus = data.OperationStatus, Result = data.Result, OTP = data.OTP.SubArray(0, data.OtpSize) };
                 Messenger.Default.Send(new ActivityReceiveMessage<MPTestCheckOTPReceiveData>(result));

@@ -29,7 +29,7 @@ namespace Torlanex.TestCore.Activitys
 
         protected override ReceiveData DecodingParameters(byte[] buffer)
         {
-            return ExchangeBase.FromBytes<ReceiveData>(buffer); ;
+            return ExchangeBase.FromBytes<ReceiveData>(buffer);
         }
 
         public override bool Start()

@@ -87,7 +87,7 @@ namespace Torlanex.TestCore.Activitys
             {
                 if (cancelFlag)
                 {
-                    break; ;
+                    break;
                 }
 
                 TestCore(sample, sources[sample]);
@@ -108,8 +108,7 @@ namespace Torlanex.TestCore.Activitys
                 return false;
             }
 
-            bool noFalseAccept = false;
-            noFalseAccept = matchResult.Values.FirstOrDefault(item => item.FirstOrDefault(vitem => vitem.FARResult.Count > 0) != null) == null;
+            bool noFalseAccept = matchResult.Values.FirstOrDefault(item => item.FirstOrDefault(vitem => vitem.FARResult.Count > 0) != null) == null;
             if (noFalseAccept)
             {
                 FailCount = 0;

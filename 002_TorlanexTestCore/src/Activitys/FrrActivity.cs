@@ -123,8 +123,7 @@ namespace Torlanex.TestCore.Activitys
                 return false;
             }
 
-            bool allPassed = false;
-            allPassed = (matchResult.Values.FirstOrDefault(item => item.FirstOrDefault(vitem => vitem.FRRResult.Count > 0) != null) == null);
+            bool allPassed = (matchResult.Values.FirstOrDefault(item => item.FirstOrDefault(vitem => vitem.FRRResult.Count > 0) != null) == null);
             if (allPassed)
             {
                 FailCount = 0;

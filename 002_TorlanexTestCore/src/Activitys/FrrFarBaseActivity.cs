@@ -81,9 +81,7 @@ namespace Torlanex.TestCore.Activitys
         protected string GetFingerNamedString(string partFileName)
         {
             int indexOfSpilt = partFileName.IndexOf('\\');
-            string fingerName = partFileName.Substring(0, indexOfSpilt);
-
-            return fingerName;
+            return partFileName.Substring(0, indexOfSpilt);
         }
 
         private bool Execute()
@@ -281,7 +279,7 @@ namespace Torlanex.TestCore.Activitys
             {
                 for (int i = 0; i < importActivity.ImportFiles.Count; i++)
                 {
-                    FRRFARCommonResult result = FRRFARCommonResult.From((ImportPicAsTemplateReceiveData)importActivity.ReceiveDatas[i]);
+                    FRRFARCommonResult result = FRRFARCommonResult.From(importActivity.ReceiveDatas[i]);
                     result.IsSuccess = success;
                     result.Type = FRRFARCommonResult.TemplateType;
                     result.FingerName = template.FingerName;

@@ -201,11 +201,11 @@ namespace Torlanex.TestCore.Activitys
                 ss = fingerName.Substring(fingerName.Length - 2, 2);
             if (ss.StartsWith("L", StringComparison.InvariantCultureIgnoreCase))
             {
-                return (WinBioBiometricSubType)(byte)(int.Parse(ss.Remove(0, 1)) + 5);
+                return (WinBioBiometricSubType)(int.Parse(ss.Remove(0, 1)) + 5);
             }
             else if (ss.StartsWith("R", StringComparison.InvariantCultureIgnoreCase))
             {
-                return (WinBioBiometricSubType)(byte)int.Parse(ss.Remove(0, 1));
+                return (WinBioBiometricSubType)int.Parse(ss.Remove(0, 1));
             }
             throw new ArgumentException("fingerName");
         }

@@ -96,8 +96,7 @@ namespace Torlanex.TestCore.Activitys
 
         protected override ReceiveData DecodingParameters(byte[] buffer)
         {
-            var result = ExchangeBase.FromBytes<MPTestResetReceiveData>(buffer);
-            return result;
+            return ExchangeBase.FromBytes<MPTestResetReceiveData>(buffer);
         }
     }
 }

@@ -66,8 +66,7 @@ namespace Torlanex.TestCore.Activitys
 
         protected override ReceiveData DecodingParameters(byte[] buffer)
         {
-            var result = ExchangeBase.FromBytes<MPTestSPIReceiveData>(buffer);
-            return result;
+            return ExchangeBase.FromBytes<MPTestSPIReceiveData>(buffer);
         }
     }
 }
