@@ -448,21 +448,21 @@ namespace Torlanex.TestCore
                         // also accepts numeric strings, so a key like "3" maps to that enum value.
                         if (System.Enum.TryParse(node.Attributes["key"].Value, out controlType))
                         {
-                            bool test = bool.Parse(node.Attributes["value"].Value);
+                            bool value = bool.Parse(node.Attributes["value"].Value);
                             // GPIO and CalibrateParameter go through their properties, so they
                             // update the support flag as well as hiding the step when false. Every
                             // other key writes straight into the visibility map.
                             if (controlType == ControlType.GPIO)
                             {
-                                this.IsSupportGPIO = test;
+                                this.IsSupportGPIO = value;
                             }
                             else if (controlType == ControlType.CalibrateParameter)
                             {
-                                this.IsSupportCaliParameter = test;
+                                this.IsSupportCaliParameter = value;
                             }
                             else
                             {
-                                this.ActivityVisibilityMap[controlType] = test;
+                                this.ActivityVisibilityMap[controlType] = value;
                             }
                         }
                     }
@@ -494,10 +494,10 @@ namespace Torlanex.TestCore
             foreach (ControlType type in actKeys)
             {
                 var node = testSelectedNode.FindElement(type.ToString());
-                bool test;
-                if (node != null && bool.TryParse(node.Attributes["value"].Value, out test))
+                bool isSelected;
+                if (node != null && bool.TryParse(node.Attributes["value"].Value, out isSelected))
                 {
-                    this.ActivityNeedExecuteMap[type] = test;
+                    this.ActivityNeedExecuteMap[type] = isSelected;
                 }
             }
         }

@@ -395,7 +395,7 @@ namespace Torlanex.TestView.RightContent
             {
                 try
                 {
-                    var preBad = false;
+                    var isBad = false;
                     // The loop ends when MaxCount good captures are counted, on a null sample, on
                     // cancel, or on a status that is not one of the three tolerated ones.
                     while (this.SampleCount < this.MaxCount)
@@ -434,7 +434,7 @@ namespace Torlanex.TestView.RightContent
                             // suffix but doesn't advance SampleCount.
                             if (sample.OperationStatus == WinBioErrorCode.WINBIO_E_BAD_CAPTURE)
                             {
-                                preBad = true;
+                                isBad = true;
                                 if (this.commandType == CommandType.CaptureTemplate)
                                 {
                                     LogEntry.Instance.WriteScreenMessage(
@@ -444,23 +444,23 @@ namespace Torlanex.TestView.RightContent
                             }
                             else
                             {
-                                preBad = false;
+                                isBad = false;
                             }
 
-                            if (preBad != true)
+                            if (isBad != true)
                             {
                                 SampleCount++;
                             }
 
-                            listCapture.Add(new Tuple<int, bool>(SampleCount, preBad));
+                            listCapture.Add(new Tuple<int, bool>(SampleCount, isBad));
                             // Sample mode can save at once because SampleCapture has already ended
                             // the session and fetched the data.
                             if (this.commandType == CommandType.CaptureSample)
                             {
-                                SaveSample(sample, preBad, SampleCount);
+                                SaveSample(sample, isBad, SampleCount);
                             }
 
-                            if (preBad != true &&
+                            if (isBad != true &&
                                 this.commandType == CommandType.CaptureTemplate)
                             {
                                 LogEntry.Instance.WriteScreenMessage(

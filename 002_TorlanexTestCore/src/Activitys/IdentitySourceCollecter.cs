@@ -190,22 +190,22 @@ namespace Torlanex.TestCore.Activitys
         /// <exception cref="System.ArgumentException">fingerName</exception>
         public static WinBioBiometricSubType GetSubTypeFromFolderName(string fingerName)
         {
-            string ss = "";
+            string fingerCode = "";
             if (fingerName.Contains('_'))
             {
-                var ls = fingerName.Split('_');
-                ss = ls[2];
+                var parts = fingerName.Split('_');
+                fingerCode = parts[2];
 
             }
             else
-                ss = fingerName.Substring(fingerName.Length - 2, 2);
-            if (ss.StartsWith("L", StringComparison.InvariantCultureIgnoreCase))
+                fingerCode = fingerName.Substring(fingerName.Length - 2, 2);
+            if (fingerCode.StartsWith("L", StringComparison.InvariantCultureIgnoreCase))
             {
-                return (WinBioBiometricSubType)(int.Parse(ss.Remove(0, 1)) + 5);
+                return (WinBioBiometricSubType)(int.Parse(fingerCode.Remove(0, 1)) + 5);
             }
-            else if (ss.StartsWith("R", StringComparison.InvariantCultureIgnoreCase))
+            else if (fingerCode.StartsWith("R", StringComparison.InvariantCultureIgnoreCase))
             {
-                return (WinBioBiometricSubType)int.Parse(ss.Remove(0, 1));
+                return (WinBioBiometricSubType)int.Parse(fingerCode.Remove(0, 1));
             }
             throw new ArgumentException("fingerName");
         }

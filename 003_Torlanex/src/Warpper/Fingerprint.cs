@@ -1148,14 +1148,14 @@ namespace Torlanex.Warpper
         /// </summary>
         /// <param name="identity"></param>
         /// <param name="subFactor"></param>
-        /// <param name="quality"></param>
+        /// <param name="rejectDetail"></param>
         /// <returns></returns>
-        public bool Verify(WinBioIdentity identity, WinBioBiometricSubType subFactor, out WinBioRejectDetail quality)
+        public bool Verify(WinBioIdentity identity, WinBioBiometricSubType subFactor, out WinBioRejectDetail rejectDetail)
         {
             // Returns true only when WinBio.Verify returns normally and reports the current unit;
             // failures arrive as WinBioException and only decide which message is logged, so every
             // failure returns false.
-            quality = WinBioRejectDetail.None;
+            rejectDetail = WinBioRejectDetail.None;
             try
             {
                 WriteLog("[Verify] Enter ");
@@ -1164,7 +1164,7 @@ namespace Torlanex.Warpper
                 int unitId;
                 // The unit id that verified the finger is checked because a system-pool session
                 // can match on any unit, not only the one chosen at initialization.
-                WinBio.Verify(session, identity, subFactor, out unitId, out quality);
+                WinBio.Verify(session, identity, subFactor, out unitId, out rejectDetail);
 
                 if (unitId != _unitId)
                 {
@@ -1201,11 +1201,11 @@ namespace Torlanex.Warpper
         /// <summary>
         /// Starts an asynchronous verification, blocks in WinBio.Wait until verifyCallback has
         /// stored its tuple, then reports success from the callback's operation status and returns
-        /// its reject detail through quality.
+        /// its reject detail through rejectDetail.
         /// </summary>
-        public bool VerifyCallback(WinBioIdentity identity, WinBioBiometricSubType subFactor, out WinBioRejectDetail quality)
+        public bool VerifyCallback(WinBioIdentity identity, WinBioBiometricSubType subFactor, out WinBioRejectDetail rejectDetail)
         {
-            quality = WinBioRejectDetail.None;
+            rejectDetail = WinBioRejectDetail.None;
             // Cleared so that a result from an earlier verification cannot be read back after this
             // one.
             verifyTuple = null;
@@ -1219,7 +1219,7 @@ namespace Torlanex.Warpper
                     WriteLog("[VCB] WinBioWait failed.\n");
                 }
                 WriteLog("[VCB] Exit\n");
-                quality = verifyTuple.Item4;
+                rejectDetail = verifyTuple.Item4;
                 return verifyTuple.Item1 == WinBioErrorCode.Ok;
             }
             catch (Exception)
@@ -1242,19 +1242,19 @@ namespace Torlanex.Warpper
         /// <summary>
         /// Identity
         /// </summary>
-        /// <param name="quality"></param>
+        /// <param name="rejectDetail"></param>
         /// <returns></returns>
-        public WinBioIdentity Identity(out WinBioRejectDetail quality)
+        public WinBioIdentity Identity(out WinBioRejectDetail rejectDetail)
         {
             // Synchronous identification: it returns the matched identity only when Identify
             // succeeds on the current unit, and null for every other result, the reason being
             // logged.
-            quality = WinBioRejectDetail.None;
+            rejectDetail = WinBioRejectDetail.None;
             WriteLog("[Identify] Enter ");
             int unitId;
             WinBioBiometricSubType chosenSubFactor;
             WinBioIdentity identity;
-            var hr = WinBio.Identify(session, out unitId, out identity, out chosenSubFactor, out quality);
+            var hr = WinBio.Identify(session, out unitId, out identity, out chosenSubFactor, out rejectDetail);
 
             if (hr == WinBioErrorCode.Ok)
             {
@@ -1280,7 +1280,7 @@ namespace Torlanex.Warpper
             }
             else
             {
-                WriteLog($"[Identify] RejectDetail: {quality}.\n");
+                WriteLog($"[Identify] RejectDetail: {rejectDetail}.\n");
             }
             WriteLog("[Identify] WinBioIdentify failed.\n");
 
@@ -1292,9 +1292,9 @@ namespace Torlanex.Warpper
         /// has stored its tuple; it returns that identity when the operation status is Ok, and null
         /// otherwise or when starting fails.
         /// </summary>
-        public WinBioIdentity IdentityCallback(out WinBioRejectDetail quality)
+        public WinBioIdentity IdentityCallback(out WinBioRejectDetail rejectDetail)
         {
-            quality = WinBioRejectDetail.None;
+            rejectDetail = WinBioRejectDetail.None;
             // Cleared before starting so that only this run's callback result is read.
             identityTuple = null;
             var hr = WinBio.IdentifyWithCallback(session, this.identityCallback, IntPtr.Zero);
@@ -1314,7 +1314,7 @@ namespace Torlanex.Warpper
 
             WriteLog("[ICB] Exit\n");
 
-            quality = identityTuple.Item4;
+            rejectDetail = identityTuple.Item4;
             if (identityTuple.Item1 != WinBioErrorCode.Ok)
             {
                 return null;
